@@ -25,6 +25,10 @@ command -v node >/dev/null || { apt-get install -y nodejs; }
 chmod +x "$AQUI"/bin/* 2>/dev/null || true
 export PATH="$AQUI/bin:$PATH"
 
+# --- fingerprint reader stand-in (stubs/DPFP): a folder; each file dropped in it is one touch -
+export DPFP_LECTOR=${DPFP_LECTOR:-/tmp/dpfp-lector}
+mkdir -p "$DPFP_LECTOR"
+
 # --- placeholder hosts of the central server, its CA and certificate -------------------------
 HOSTS="servidor.example central.example caja.example api.caja.example servidor-caja.example descargas.example respaldo.example"
 for h in $HOSTS; do

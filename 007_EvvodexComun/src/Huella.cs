@@ -156,12 +156,16 @@ namespace Evvodex.Comun
                 s.DeSerialize(muestra);
                 CaptureFeedback c = CaptureFeedback.None;
                 FeatureSet pl = new FeatureSet();
-                // Builds enrollment-purpose features from the sample and serializes them to bytes;
-                // any failure or feedback other than Good returns null.
+                // Builds enrollment-purpose features from the sample, enrolls them until the SDK
+                // needs no more (feature set bytes do not read as a Template) and serializes the
+                // template; any failure or feedback other than Good returns null.
                 new FeatureExtraction().CreateFeatureSet(s, DataPurpose.Enrollment, ref c, ref pl);
                 if (c != CaptureFeedback.Good || pl == null) return null;
+                Enrollment en = new Enrollment();
+                while (en.FeaturesNeeded > 0 && en.TemplateStatus != Enrollment.Status.Failed) en.AddFeatures(pl);
+                if (en.TemplateStatus != Enrollment.Status.Ready) return null;
                 MemoryStream ms = new MemoryStream();
-                pl.Serialize(ms);
+                en.Template.Serialize(ms);
                 return ms.ToArray();
             }
             catch { return null; }
