@@ -57,9 +57,78 @@ fi
 export CENTRAL_DATOS=${CENTRAL_DATOS:-$ESTADO/central.json}
 
 if ! (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then
-    CENTRAL_CERT="$CERT" nohup node "$AQUI/central/servidor.js" >"$ESTADO/central.log" 2>&1 &
+    # the server must not keep this script's descriptors (a caller's flock lock among them)
+    (for f in /proc/$BASHPID/fd/*; do n=${f##*/}; [ "$n" -gt 2 ] && eval "exec $n>&-"; done
+     CENTRAL_CERT="$CERT" exec nohup node "$AQUI/central/servidor.js") </dev/null >"$ESTADO/central.log" 2>&1 &
     for i in $(seq 1 50); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.2; done
 fi
+
+# --- MariaDB (real, Debian's): root's password over TCP, the POS schema, a sample company -----
+# (and xdotool, with which the Configurador's tests use its window)
+dpkg -s mariadb-server >/dev/null 2>&1 && dpkg -s mariadb-client >/dev/null 2>&1 && dpkg -s xdotool >/dev/null 2>&1 || {
+    apt-get update; DEBIAN_FRONTEND=noninteractive apt-get install -y mariadb-server mariadb-client xdotool; }
+CLAVE_ROOT='<clave-root>'   # EsclavaLocal.CLAVE_ROOT_POR_DEFECTO
+sqlroot() { mysql --protocol=TCP -h 127.0.0.1 -P 3306 -u root --password="$CLAVE_ROOT" "$@"; }
+if ! sqlroot -e 'select 1' >/dev/null 2>&1; then
+    if ! mysqladmin ping >/dev/null 2>&1; then
+        mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
+        # the server must not keep this script's descriptors (a caller's flock lock among them)
+        (for f in /proc/$BASHPID/fd/*; do n=${f##*/}; [ "$n" -gt 2 ] && eval "exec $n>&-"; done
+         exec nohup mysqld_safe) </dev/null >"$ESTADO/mariadb.log" 2>&1 &
+        for i in $(seq 1 120); do mysqladmin ping >/dev/null 2>&1 && break; sleep 0.5; done
+    fi
+    mysql -u root -e "ALTER USER 'root'@'localhost' IDENTIFIED VIA unix_socket OR mysql_native_password USING PASSWORD('$CLAVE_ROOT');
+        CREATE USER IF NOT EXISTS 'root'@'127.0.0.1' IDENTIFIED BY '$CLAVE_ROOT';
+        GRANT ALL PRIVILEGES ON *.* TO 'root'@'127.0.0.1' WITH GRANT OPTION; FLUSH PRIVILEGES;"
+fi
+sqlroot -e 'CREATE DATABASE IF NOT EXISTS evvodex_ejemplo CHARACTER SET utf8mb4'
+sqlroot evvodex_ejemplo < "$RAIZ/006_Evvodex/src/esquema-pos.sql"
+sqlroot evvodex_ejemplo < "$AQUI/mariadb/datos-ejemplo.sql"
+# Beside the built Configurador: mysql.exe, and the sample installation's config.json and pos.ini.
+for d in "$RAIZ"/006_Evvodex/src/Configurador/bin/*/net48; do
+    [ -d "$d" ] || continue
+    ln -sf "$AQUI/bin/mysql.exe" "$d/mysql.exe"
+    for f in config.json pos.ini; do [ -e "$d/$f" ] || cp "$AQUI/mariadb/instalacion/$f" "$d/$f"; done
+done
+
+# --- Altiro Caja (CyroZo; the tests run it in their own folder): beside the exe, the local POS
+# and its scripts (stubs/pos), node/node.exe, and EsclavaLocal's mysql.exe under both names Mono
+# needs: the literal backslash name (File.Exists, Process.Start's lookup) and the folders it then
+# runs. The backslash name counts in the working folder: start CyroZo from its own folder.
+mkdir -p "$RAIZ/006_Evvodex/src/CyroZo/bin/Debug/net48" "$RAIZ/tests/bin/Debug/net48"
+for d in "$RAIZ"/006_Evvodex/src/CyroZo/bin/*/net48 "$RAIZ"/tests/bin/*/net48; do
+    mkdir -p "$d/src" "$d/node" "$d/C:/Program Files/MariaDB 11.8/bin"
+    ln -sf "$(command -v node)" "$d/node/node.exe"
+    ln -sf "$AQUI/pos/server.js" "$d/src/server.js"
+    ln -sf "$AQUI/pos/actualizacion-completa.js" "$d/src/actualizacion-completa.js"
+    ln -sf "$AQUI/pos/crear-base-local.js" "$d/src\\crear-base-local.js"
+    ln -sf "$AQUI/bin/mysql.exe" "$d/C:/Program Files/MariaDB 11.8/bin/mysql.exe"
+    ln -sf "$AQUI/bin/mysql.exe" "$d/C:\\Program Files\\MariaDB 11.8\\bin\\mysql.exe"
+done
+
+# --- EVVODEX Servicios (the tray): engine beside the exe, tray area, the scale on a serial line ---
+dpkg -s socat >/dev/null 2>&1 || DEBIAN_FRONTEND=noninteractive apt-get install -y socat
+mkdir -p "$RAIZ/002_EvvodexServicios/bin/Debug/net48" "$ESTADO/balanza"
+for d in "$RAIZ"/002_EvvodexServicios/bin/*/net48; do
+    mkdir -p "$d/node" && ln -sf "$(command -v node)" "$d/node/node.exe"
+    ln -sf "$AQUI/servicios/servicio.js" "$d/servicio.js"
+    ln -sf "$AQUI/servicios/nombre-empresa.js" "$d/nombre-empresa.js"
+done
+# Modem lines for the pty (Mono's SerialPort.Open sets them), then the scale: the weight (kg)
+# written in $ESTADO/balanza/plato is what it sends on its port.
+[ "$ESTADO/balanza/modem.so" -nt "$AQUI/balanza/modem.c" ] || gcc -shared -fPIC -O2 -o "$ESTADO/balanza/modem.so" "$AQUI/balanza/modem.c" -ldl
+case ":$LD_PRELOAD:" in *":$ESTADO/balanza/modem.so:"*) ;; *) export LD_PRELOAD="$ESTADO/balanza/modem.so${LD_PRELOAD:+:$LD_PRELOAD}" ;; esac
+BALANZA_PUERTO=${BALANZA_PUERTO:-/dev/ttyUSB-balanza}
+[ -w "$(dirname "$BALANZA_PUERTO")" ] || BALANZA_PUERTO=$ESTADO/balanza/ttyUSB0
+if ! { [ -f "$ESTADO/balanza/pid" ] && kill -0 "$(cat "$ESTADO/balanza/pid")" 2>/dev/null; }; then
+    # (without this script's descriptors: a caller's flock lock among them)
+    (for f in /proc/$BASHPID/fd/*; do n=${f##*/}; [ "$n" -gt 2 ] && eval "exec $n>&-"; done
+     exec nohup "$AQUI/balanza/balanza.sh" "$BALANZA_PUERTO" "$ESTADO/balanza/plato") </dev/null >"$ESTADO/balanza/log" 2>&1 &
+    echo $! > "$ESTADO/balanza/pid"
+fi
+cmp -s "$AQUI/servicios/consolas.conf" /etc/fonts/conf.d/35-evvodex-consolas.conf \
+    || cp "$AQUI/servicios/consolas.conf" /etc/fonts/conf.d/35-evvodex-consolas.conf
+case " $* " in *EvvodexServicios.exe*) set -- "$AQUI/servicios/bandeja.sh" "$@" ;; esac
 
 # --- run the command ----------------------------------------------------------------------
 [ $# -gt 0 ] || exit 0

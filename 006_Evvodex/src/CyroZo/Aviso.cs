@@ -112,11 +112,12 @@ namespace Evvodex.CyroZo
             tit.AutoSize = false; tit.Size = new Size(ancho - 120, 28); tit.Location = new Point(94, 44);
             Controls.Add(tit);
 
+            // The message label runs from y = 76 down to 8 px above the button row (alto - 62).
             Label men = new Label();
             men.Text = _mensaje;
             men.Font = new Font("Segoe UI", 10F);
             men.ForeColor = Color.FromArgb(70, 62, 50);
-            men.AutoSize = false; men.Size = new Size(ancho - 130, alto - 190); men.Location = new Point(96, 76);
+            men.AutoSize = false; men.Size = new Size(ancho - 130, alto - 146); men.Location = new Point(96, 76);
             Controls.Add(men);
 
             // The button row sits 62 px above the bottom edge, so it moves down as the window

@@ -17,6 +17,12 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace Evvodex.CyroZo
 {
+	/// <summary>
+	/// Ficha del cliente o funcionario.
+	///
+	/// Ventana aparte que muestra la ficha dentro de un WebView2 (Microsoft Edge
+	/// embebido). Al cerrarla, la ventana que la abrio sigue igual.
+	/// </summary>
 	public sealed class DialogoFicha : Form
 	{
 		private readonly string _url;
@@ -146,10 +152,10 @@ namespace Evvodex.CyroZo
 			try
 			{
 				_estado.Text = "Abriendo...";
-				// The user data folder is the application directory plus "obridor.WebView2" plus
+				// The user data folder is the application directory plus "tec_cyrozo.WebView2" plus
 				// "ficha". Errors while creating it are ignored here, so any real problem surfaces
 				// in the environment creation below.
-				string carpeta = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "obridor.WebView2"), "ficha");
+				string carpeta = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tec_cyrozo.WebView2"), "ficha");
 				try
 				{
 					Directory.CreateDirectory(carpeta);
@@ -176,6 +182,7 @@ namespace Evvodex.CyroZo
 			}
 		}
 
+		// No abrir ventanas nuevas: que la ficha se quede aqui.
 		private void AlPedirVentana(object sender, CoreWebView2NewWindowRequestedEventArgs e)
 		{
 			// Marking the request handled stops a separate window from opening. The requested

@@ -1,0 +1,1 @@
+/work/main/stubs/pos/crear-base-local.js
