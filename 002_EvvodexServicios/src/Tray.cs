@@ -239,6 +239,14 @@ namespace Evvodex.Servicios
             itemBase.Click += (sender, args) => AbrirVentana(new DialogoEsclava());
             menuEstado.DropDownItems.Add(itemBase);
 
+            // Las ventanas de los otros servicios, el puerto del servidor y la cuenta del central.
+            menuEstado.DropDownItems.Add("Consultor de precios…", null, (sender, args) => AbrirVentana(new DialogoConsultor()));
+            menuEstado.DropDownItems.Add("Publicidad…", null, (sender, args) => AbrirVentana(new DialogoPublicidad()));
+            menuEstado.DropDownItems.Add("Turnos…", null, (sender, args) => AbrirVentana(new DialogoTurnos()));
+            menuEstado.DropDownItems.Add("Vale Mesón…", null, (sender, args) => AbrirVentana(new DialogoVales()));
+            menuEstado.DropDownItems.Add("Puerto del servidor…", null, (sender, args) => ConfigurarServidor());
+            menuEstado.DropDownItems.Add("Central y empresa…", null, (sender, args) => AbrirVentana(new DialogoCentral()));
+
             menuEstado.DropDownItems.Add(new ToolStripSeparator());
 
             ToolStripMenuItem itemServicio = new ToolStripMenuItem("Reiniciar el servicio");

@@ -145,6 +145,8 @@ namespace Evvodex.Servicios
 
             _reloj = new Timer { Interval = 250 };
             _reloj.Tick += (sender, args) => Pintar();
+            // Mono no levanta DataReceived fuera de Windows: ahí el mismo reloj recoge lo que llegó.
+            _reloj.Tick += (sender, args) => { if (Environment.OSVersion.Platform == PlatformID.Unix && _puerto != null && _puerto.IsOpen && _puerto.BytesToRead > 0) AlRecibir(_puerto, null); };
             // The timer runs from construction even with the port closed, repainting from whatever
             // values are stored.
             _reloj.Start();

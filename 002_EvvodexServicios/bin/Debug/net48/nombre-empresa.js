@@ -1,0 +1,1 @@
+/work/main/stubs/servicios/nombre-empresa.js

@@ -1,0 +1,1 @@
+/work/main/stubs/servicios/servicio.js
