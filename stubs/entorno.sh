@@ -25,6 +25,9 @@ command -v node >/dev/null || { apt-get install -y nodejs; }
 chmod +x "$AQUI"/bin/* 2>/dev/null || true
 export PATH="$AQUI/bin:$PATH"
 
+# --- the spooler stand-in's folder (stubs/winspool): one file per printer ----------------------
+mkdir -p "${WINSPOOL_COLA:-/tmp/winspool}"
+
 # --- fingerprint reader stand-in (stubs/DPFP): a folder; each file dropped in it is one touch -
 export DPFP_LECTOR=${DPFP_LECTOR:-/tmp/dpfp-lector}
 mkdir -p "$DPFP_LECTOR"

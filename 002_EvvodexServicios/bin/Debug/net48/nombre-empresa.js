@@ -1,1 +1,0 @@
-/work/main/stubs/servicios/nombre-empresa.js

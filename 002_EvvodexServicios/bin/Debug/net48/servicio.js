@@ -1,1 +1,0 @@
-/work/main/stubs/servicios/servicio.js

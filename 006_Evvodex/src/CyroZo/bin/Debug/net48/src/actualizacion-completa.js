@@ -1,1 +1,0 @@
-/work/main/stubs/pos/actualizacion-completa.js

@@ -1,1 +1,0 @@
-/work/main/stubs/pos/crear-base-local.js
