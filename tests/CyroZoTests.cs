@@ -52,7 +52,7 @@ namespace Evvodex.Tests
             finally { ocupado.Stop(); }
         }
 
-        static void Escena(string nombre, string dir = null)
+        internal static void Escena(string nombre, string dir = null)
         {
             bool propia = dir == null;
             if (propia) dir = Programas.CarpetaTemporal();
@@ -83,7 +83,7 @@ namespace Evvodex.Tests
     // The scenes, each in its own process (see CyroZoTests): the window runs on its own thread as
     // Programa.Main runs it, and the scene drives it from the main thread like a user; BIEN when all
     // its checks pass.
-    public static class EscenaCyroZo
+    public static partial class EscenaCyroZo
     {
         const string ANA = "ana@evvodex.example", CLAVE_ANA = "ana-2026";
         static VentanaCyroZo _v;
@@ -222,9 +222,10 @@ namespace Evvodex.Tests
         // in an Aviso whose message label is tall enough for the line (the mended Aviso slip).
         static void SesionVencida()
         {
-            ClientePase.Revocar(SesionGuardada(7));
+            string token = SesionGuardada(7);
             Abrir();
             Esperar(() => Pagina().Contains("Almacen Norte"), "la empresa");
+            ClientePase.Revocar(token);
             ClicEn(Menu(), "Cambiar el terminal de esta empresa");
             Aviso a = Dialogo<Aviso>();
             Label l = En(() => Todos(a).OfType<Label>().First(x => x.Text == "La sesion no es valida"));

@@ -590,7 +590,7 @@ namespace Evvodex.CyroZo
           psi.FileName = "cmd.exe";
           // -N drops the header row and -B prints one tab-separated line per row; the parsing
           // below relies on both.
-          psi.Arguments = "/c \"\"" + mysql + "\" --protocol=TCP -h 127.0.0.1 -P " + puerto + " -u root --password=CLAVE_BD_LOCAL -D " + bd + " -N -B < \"" + archivo + "\"\"";
+          psi.Arguments = "/c \"\"" + mysql + "\" --protocol=TCP -h 127.0.0.1 -P " + puerto + " -u root --password=" + EsclavaLocal.CLAVE_ROOT_POR_DEFECTO + " -D " + bd + " -N -B < \"" + archivo + "\"\"";
           psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
           using (Process proc = Process.Start(psi))
           {

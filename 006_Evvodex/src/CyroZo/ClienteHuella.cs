@@ -228,7 +228,7 @@ namespace Evvodex.CyroZo
                 string archivo = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "evvodex-huella.sql");
                 System.IO.File.WriteAllText(archivo, sql, System.Text.Encoding.UTF8);
 
-                string clave = "CLAVE_MYSQL";
+                string clave = EsclavaLocal.CLAVE_ROOT_POR_DEFECTO;
 
                 string error = "";
                 try

@@ -33,6 +33,8 @@ namespace Evvodex.CyroZo {
     private string _token;         // para pedirle al servidor la conexion de esta empresa
     private System.Windows.Forms.Control _padre;
     public Action AlEstarListo;
+    // La direccion del POS local de esta pestana, o "" si va directa al VPS
+    public string UrlPosLocal { get { return _puertoPos > 0 ? "http://127.0.0.1:" + _puertoPos : ""; } }
     // Rut del usuario que entro en la Central, para entrar SOLO al POS
     // sin volver a pedir la clave
     private int _usuarioRut = 0;
@@ -220,7 +222,7 @@ namespace Evvodex.CyroZo {
           c.Puerto = pu;
         if (c.Host == "") c.Host = "127.0.0.1";
         if (c.Usuario == "") c.Usuario = "root";
-        if (c.Clave == "") c.Clave = "DB_PASSWORD_PLACEHOLDER";
+        if (c.Clave == "") c.Clave = EsclavaLocal.CLAVE_ROOT_POR_DEFECTO;
       } catch (Exception e) { c.Error = e.Message; }
       return c;
     }

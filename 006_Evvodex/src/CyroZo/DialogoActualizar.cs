@@ -295,7 +295,7 @@ namespace Evvodex.CyroZo
             _corriendo = true;
             _ok = false;
             // The boxes are disabled for the run so the choice cannot change under a running
-            // process; Terminado enables them again.
+            // process; Terminado, or a failed start, enables them again.
             _btnComenzar.Enabled = false;
             _chkCatalogos.Enabled = false;
             _chkPrecios.Enabled = false;
@@ -353,10 +353,13 @@ namespace Evvodex.CyroZo
             }
             catch (Exception ex)
             {
-                // A failed start restores the idle button state, stops the marquee and writes the
-                // exception message to the log.
+                // A failed start restores the idle button and box state, stops the marquee and
+                // writes the exception message to the log.
                 _corriendo = false;
                 _btnComenzar.Enabled = true;
+                _chkCatalogos.Enabled = true;
+                _chkPrecios.Enabled = true;
+                _chkImagenes.Enabled = true;
                 _btnCerrar.Text = "Cerrar";
                 _barra.Style = ProgressBarStyle.Continuous;
                 _lblEstado.Text = "No se pudo comenzar.";

@@ -498,6 +498,10 @@ namespace Evvodex.CyroZo {
                     if (sp != null && sp.Ok) {
                         Autorizado = true;
                         Token      = sp.Token;
+                        // El pase era de un uso: se guarda otro para la proxima huella.
+                        string errPase;
+                        string nuevo = ClientePase.Pedir(sp.Token, out errPase);
+                        if (nuevo != "") AlmacenPase.Guardar(match.Email, nuevo);
                         Bitacora.Anotar("seguridad: " + _tag + " autorizado por huella  " + match.Email);
                         CerrarConElLector();
                         return;

@@ -229,14 +229,25 @@ namespace Evvodex.CyroZo
             catch (Exception e) { error = "No se pudo bajar el instalador: " + e.Message; return false; }
         }
 
-        // WebClient.DownloadFile en su propia tarea con tope: si no termina a tiempo se lanza WebException.
+        // WebClient.DownloadFile en su propia tarea con tope: si falla o no termina a tiempo se lanza WebException.
         private static void DescargarConTope(WebClient wc, string url, string destino, int milisegundos)
         {
             // DownloadFile runs on a pool task so the caller can wait with a deadline; Task.Wait
-            // returns false when the limit passes first.
+            // returns false when the limit passes first, and throws AggregateException when the
+            // download fails: its cause goes on as a WebException, which Descargar catches.
             Task tarea = Task.Factory.StartNew(() => wc.DownloadFile(new Uri(url), destino));
-            if (!tarea.Wait(milisegundos))
+            bool termino;
+            try { termino = tarea.Wait(milisegundos); }
+            catch (AggregateException ae)
             {
+                Exception causa = ae.InnerException ?? ae;
+                throw causa as WebException ?? new WebException(causa.Message, causa);
+            }
+            if (!termino)
+            {
+                // Se corta la descarga y se espera que suelte el WebClient, para que el respaldo
+                // lo pueda usar.
+                try { wc.CancelAsync(); tarea.Wait(10000); } catch { }
                 // The partial file is removed before throwing, so a timed-out attempt leaves no
                 // file behind for the caller's size check.
                 try { if (File.Exists(destino)) File.Delete(destino); } catch { }

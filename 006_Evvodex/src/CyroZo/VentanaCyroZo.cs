@@ -36,6 +36,8 @@ namespace Evvodex.CyroZo
         FlowLayoutPanel _fila;
         Button _mas;
         Button _avatar;
+        Button _menu;
+        ContextMenuStrip _acciones;
         Panel _cuerpo;
         Panel _entrada;
         TextBox _correo;
@@ -116,6 +118,14 @@ namespace Evvodex.CyroZo
             _avatar.Click += (s, e) => AbrirMenu();
             _barra.Controls.Add(_avatar);
 
+            _menu = BotonDeBarra("Acciones");
+            _menu.Width = 90;
+            _menu.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+            _acciones = new ContextMenuStrip();
+            ArmarAcciones();
+            _menu.Click += (s, e) => _acciones.Show(_menu, new Point(0, _menu.Height));
+            _barra.Controls.Add(_menu);
+
             // --- Entrada: correo y clave, o la huella ---
             Panel caja = new Panel();
             caja.Size = new Size(380, 330);
@@ -192,8 +202,22 @@ namespace Evvodex.CyroZo
         // Con sesion guardada se entra directo; si no, se pide la cuenta.
         private void Arrancar()
         {
+            System.Threading.ThreadPool.QueueUserWorkItem(x => ConfiguracionModulos.ActualizarDesdeElServidor());
             SesionGuardada g = Sesion.Leer();
             if (g == null) { MostrarEntrada(); return; }
+            // Una sesion que el servidor ya no acepta se olvida y se vuelve a la entrada; sin
+            // servidor se sigue con la guardada.
+            string error;
+            int empresa = g.Empresas.Exists(x => x.Id == Sesion.LeerUltima()) ? Sesion.LeerUltima() : g.Empresas.Count > 0 ? g.Empresas[0].Id : 0;
+            if (!ClienteHuella.SesionVigente(g.Token, empresa, out error) && error.StartsWith("sesion no valida"))
+            {
+                Sesion.Borrar();
+                MostrarEntrada();
+                _correo.Text = g.Email;
+                _error.Text = error;
+                _clave.Focus();
+                return;
+            }
             Abrir(g.Token, g.Email, g.Nombre, g.Rut, g.Empresas, false);
         }
 
@@ -202,6 +226,7 @@ namespace Evvodex.CyroZo
             _cuerpo.Visible = false;
             _mas.Visible = false;
             _avatar.Visible = false;
+            _menu.Visible = false;
             _entrada.Visible = true;
             _clave.Text = "";
             _error.Text = "";
@@ -306,6 +331,7 @@ namespace Evvodex.CyroZo
             _cuerpo.Visible = true;
             _mas.Visible = true;
             _avatar.Visible = true;
+            _menu.Visible = true;
             _avatar.Text = "?";
             foreach (char c in nombre ?? "")
                 if (char.IsLetterOrDigit(c)) { _avatar.Text = char.ToUpperInvariant(c).ToString(); break; }
@@ -484,6 +510,200 @@ namespace Evvodex.CyroZo
             _token = ""; _nombre = ""; _rut = 0;
             _empresas = new List<Empresa>();
             MostrarEntrada();
+        }
+
+        // El menu de la ventana junto al avatar: una entrada por pantalla, sobre el usuario
+        // de la sesion y la empresa activa.
+        private void ArmarAcciones()
+        {
+            _acciones.Items.Add("Autorizar...", null, (s, e) => Autorizar());
+            _acciones.Items.Add("Buscar cliente...", null, (s, e) => Buscar("cliente"));
+            _acciones.Items.Add("Buscar funcionario...", null, (s, e) => Buscar("funcionario"));
+            _acciones.Items.Add("Cambiar PIN...", null, (s, e) => CambiarPin());
+            _acciones.Items.Add("Enrolar mi huella...", null, (s, e) => EnrolarMiHuella());
+            _acciones.Items.Add("Enrolar huella de otro...", null, (s, e) => EnrolarOtro());
+            ToolStripMenuItem pos = new ToolStripMenuItem("Buscar en el POS");
+            foreach (string t in new[] { "cliente", "vendedor", "proveedor" }) { string tipo = t; pos.DropDownItems.Add(t, null, (s, e) => BuscarEnElPos(tipo)); }
+            _acciones.Items.Add(pos);
+            _acciones.Items.Add("Configuracion del modulo", null, (s, e) => Configurar());
+            _acciones.Items.Add("Actualizar la base local", null, (s, e) => ActualizarBase());
+        }
+
+        // El buscador del POS local de la pestana activa; el codigo elegido se muestra.
+        private void BuscarEnElPos(string tipo)
+        {
+            if (_activa == null) return;
+            if (_activa.UrlPosLocal == "") { Aviso.Mostrar(this, "Buscar en el POS", "Esta empresa no tiene un POS local abierto.", TipoAviso.Alerta); return; }
+            long c = BuscadorPos.Buscar(this, tipo, _activa.UrlPosLocal, _token);
+            if (c > 0) Aviso.Mostrar(this, "Buscar en el POS", "Elegido: " + tipo + " " + c, TipoAviso.Info);
+        }
+
+        private void Configurar()
+        {
+            if (_activa == null) return;
+            Empresa e = _activa.Empresa;
+            using (DialogoConfiguracion d = new DialogoConfiguracion(e.Id, Terminal.LeerRegistro(e.Id), "Configuracion de " + e.Nombre))
+                d.ShowDialog(this);
+        }
+
+        // Bajar del central a la base local de la empresa activa, con su conexion y su APIKEY.
+        private void ActualizarBase()
+        {
+            if (_activa == null) return;
+            Empresa e = _activa.Empresa;
+            if (!EsclavaLocal.TieneConexion(e.Id)) { Aviso.Mostrar(this, "Actualizar la base local", "Esta empresa no tiene base local.", TipoAviso.Alerta); return; }
+            ConexionEmpresa cn = Pestana.ConexionDeLaEmpresa(e.Id);
+            string apikey = EsclavaLocal.Consultar(e.Id, "select valor from sys_predet where llave = 'APIKEY' limit 1").Trim();
+            using (DialogoActualizar d = new DialogoActualizar(e.Nombre, e.Id, _token, cn.Base, cn.Puerto.ToString(), cn.Usuario, cn.Clave, apikey))
+                d.ShowDialog(this);
+        }
+
+        private void Autorizar()
+        {
+            if (_activa == null) return;
+            bool ok = DialogoSeguridad.Pedir(this, "Autorizar", "Autorice la accion.", "ACCION_CAJA", _token, _activa.Empresa.Id);
+            Aviso.Mostrar(this, "Autorizar", ok ? "Autorizado." : "No autorizado.", ok ? TipoAviso.Info : TipoAviso.Alerta);
+        }
+
+        private void CambiarPin()
+        {
+            if (_activa == null) return;
+            using (DialogoPin d = new DialogoPin(_token, _activa.Empresa.Id, _activa.Empresa.Nombre))
+                d.ShowDialog(this);
+        }
+
+        // El usuario de la sesion registra un dedo para entrar con el (ClienteLogin.Enrolar).
+        private void EnrolarMiHuella()
+        {
+            LectorHuella lector = new LectorHuella();
+            if (!lector.Disponible()) { Aviso.Mostrar(this, "Enrolar mi huella", "No hay lector de huellas en este equipo.", TipoAviso.Alerta); return; }
+            using (Form f = Cuadro("Enrolar mi huella", 360, 190))
+            {
+                Etiqueta(f, "Elija el dedo y apoyelo una vez en el lector.", 16, 14, 20);
+                ComboBox dedo = new ComboBox();
+                dedo.DropDownStyle = ComboBoxStyle.DropDownList;
+                dedo.Location = new Point(16, 40);
+                for (int i = 1; i <= 10; i++) dedo.Items.Add("Dedo " + i);
+                dedo.SelectedIndex = 1;
+                f.Controls.Add(dedo);
+                Label estado = Etiqueta(f, "", 16, 76, 40);
+                Boton(f, "Leer el dedo", 16, 130, 150).Click += (s, e) =>
+                {
+                    estado.Text = "Apoye el dedo en el lector...";
+                    byte[] muestra = lector.Capturar(30);
+                    string aviso;
+                    if (muestra == null) estado.Text = "No se leyo la huella.";
+                    else if (ClienteLogin.Enrolar(_token, muestra, dedo.SelectedIndex + 1, out aviso)) estado.Text = "Huella registrada: ya puede entrar con ella.";
+                    else estado.Text = aviso;
+                };
+                Boton(f, "Cerrar", 176, 130, 100).DialogResult = DialogResult.Cancel;
+                f.FormClosing += (s, e) => lector.Cancelar();
+                f.ShowDialog(this);
+            }
+        }
+
+        // Una cuenta con permiso registra el dedo de un cliente o funcionario de la empresa activa:
+        // se busca la persona, se ven sus dedos y Enrolador arma el template con cuatro lecturas.
+        private void EnrolarOtro()
+        {
+            if (_activa == null) return;
+            int emp = _activa.Empresa.Id;
+            string error;
+            if (!ClienteHuella.PuedeEnrolarAOtros(_token, emp, out error))
+            {
+                Aviso.Mostrar(this, "Enrolar huella", error != "" ? error : "Su cuenta no puede enrolar huellas de otros.", TipoAviso.Alerta);
+                return;
+            }
+            LectorHuella lector = new LectorHuella();
+            using (Form f = Cuadro("Enrolar huella - " + _activa.Empresa.Nombre, 460, 420))
+            {
+                ComboBox modo = new ComboBox();
+                modo.DropDownStyle = ComboBoxStyle.DropDownList;
+                modo.Items.AddRange(new object[] { "cliente", "funcionario" });
+                modo.SelectedIndex = 0;
+                modo.Location = new Point(16, 16);
+                modo.Width = 110;
+                f.Controls.Add(modo);
+                TextBox texto = new TextBox();
+                texto.Location = new Point(136, 16);
+                texto.Width = 200;
+                f.Controls.Add(texto);
+                ListBox personas = new ListBox();
+                personas.Location = new Point(16, 50);
+                personas.Size = new Size(210, 240);
+                f.Controls.Add(personas);
+                ListBox dedos = new ListBox();
+                dedos.Location = new Point(236, 50);
+                dedos.Size = new Size(208, 240);
+                f.Controls.Add(dedos);
+                Label estado = Etiqueta(f, "", 16, 300, 50);
+                Button buscar = Boton(f, "Buscar", 346, 14, 98);
+                buscar.Click += (s, e) =>
+                {
+                    personas.Items.Clear(); dedos.Items.Clear();
+                    string err;
+                    foreach (ClienteEmpresa c in ClienteHuella.Buscar(_token, emp, modo.Text, texto.Text.Trim(), out err)) personas.Items.Add(c);
+                    estado.Text = personas.Items.Count > 0 ? "Elija la persona y el dedo." : err != "" ? err : "No se encontro nadie.";
+                };
+                f.AcceptButton = buscar;
+                personas.SelectedIndexChanged += (s, e) =>
+                {
+                    dedos.Items.Clear();
+                    ClienteEmpresa c = personas.SelectedItem as ClienteEmpresa;
+                    if (c == null) return;
+                    string err;
+                    foreach (DedoCliente d in ClienteHuella.Dedos(_token, emp, c.Rut, out err)) dedos.Items.Add(d);
+                    if (err != "") estado.Text = err;
+                };
+                Boton(f, "Enrolar (4 lecturas)", 16, 362, 170).Click += (s, e) =>
+                {
+                    ClienteEmpresa c = personas.SelectedItem as ClienteEmpresa;
+                    DedoCliente d = dedos.SelectedItem as DedoCliente;
+                    if (c == null || d == null) { estado.Text = "Elija la persona y el dedo."; return; }
+                    if (!lector.Disponible()) { estado.Text = "No hay lector de huellas en este equipo."; return; }
+                    estado.Text = "Apoye el dedo " + d.Dedo + " de " + c.Nombre + " " + Enrolador.LECTURAS + " veces.";
+                    int antes = 0;
+                    ResultadoEnrolado r = Enrolador.Armar(() => lector.Capturar(30), (leidas, faltan) =>
+                    {
+                        estado.Text = (leidas == 0 && antes > 0 ? "Las lecturas no coinciden: empiece de nuevo. " : "")
+                                    + "Lecturas: " + leidas + " de " + Enrolador.LECTURAS;
+                        antes = leidas;
+                    });
+                    string err = "";
+                    if (r.Ok && ClienteHuella.Enrolar(_token, emp, c, d.Dedo, r.Template, out err))
+                    {
+                        estado.Text = "Huella del dedo " + d.Dedo + " de " + c.Nombre + " registrada.";
+                        personas.SelectedIndex = -1; personas.SelectedItem = c;
+                    }
+                    else if (!f.IsDisposed) estado.Text = r.Ok ? err : r.Motivo + " (" + r.LecturasBuenas + " de " + Enrolador.LECTURAS + ")";
+                };
+                Boton(f, "Cancelar lectura", 196, 362, 130).Click += (s, e) => lector.Cancelar();
+                Boton(f, "Cerrar", 336, 362, 108).DialogResult = DialogResult.Cancel;
+                f.FormClosing += (s, e) => lector.Cancelar();
+                f.ShowDialog(this);
+            }
+        }
+
+        private static Form Cuadro(string titulo, int ancho, int alto)
+        {
+            Form f = new Form();
+            f.Text = titulo;
+            f.FormBorderStyle = FormBorderStyle.FixedDialog;
+            f.StartPosition = FormStartPosition.CenterParent;
+            f.MaximizeBox = false; f.MinimizeBox = false; f.ShowInTaskbar = false;
+            f.ClientSize = new Size(ancho, alto);
+            f.BackColor = Paleta.Blanco;
+            return f;
+        }
+
+        private static Button Boton(Form f, string texto, int x, int y, int ancho)
+        {
+            Button b = new Button();
+            b.Text = texto;
+            b.Location = new Point(x, y);
+            b.Size = new Size(ancho, 32);
+            f.Controls.Add(b);
+            return b;
         }
 
         // El POS pidio una busqueda: se abre para la empresa activa.

@@ -55,6 +55,8 @@ namespace Evvodex.CyroZo
         // controles de cada grupo, para mostrar uno solo a la vez.
         private readonly Dictionary<string, List<Control>> _porGrupo =
             new Dictionary<string, List<Control>>();
+        // Los que el filtro de la busqueda oculta: MostrarGrupo los deja ocultos.
+        private readonly HashSet<Control> _filtrados = new HashSet<Control>();
 
         /// <summary>
         /// Stays null when the module has no options, which is why Filtrar and CambiarGrupo check
@@ -719,13 +721,14 @@ namespace Evvodex.CyroZo
             // IndexOf returns -1 for a control that is not in the group; then only the field
             // itself changes visibility.
             int i = del.IndexOf(campo);
-            campo.Visible = visible;
+            Action<Control> poner = c => { c.Visible = visible; if (visible) _filtrados.Remove(c); else _filtrados.Add(c); };
+            poner(campo);
             // For an option marked critica, the entry just before the field is the critica marker
             // and the title is one further back.
-            if (i > 0) del[i - 1].Visible = visible;   // el titulo de la opcion
+            if (i > 0) poner(del[i - 1]);   // el titulo de la opcion
             // Only Label entries are changed at two back: the title of a critical option, or a
             // section heading directly above the title.
-            if (i > 1 && del[i - 2] is Label) del[i - 2].Visible = visible;
+            if (i > 1 && del[i - 2] is Label) poner(del[i - 2]);
         }
 
         // Sacar los acentos para buscar: "oceano" tiene que encontrar "océano".
@@ -1229,10 +1232,11 @@ namespace Evvodex.CyroZo
             List<Control> del;
             // An unknown group name is ignored and the current view stays as it is.
             if (!_porGrupo.TryGetValue(grupo, out del)) return;
-            // se ocultan los demas grupos en la misma pasada en que se muestra este.
+            // se ocultan los demas grupos en la misma pasada en que se muestra este; del grupo
+            // quedan ocultos los campos que el filtro de la busqueda escondio.
             foreach (KeyValuePair<string, List<Control>> p in _porGrupo)
                 foreach (Control c in p.Value)
-                    c.Visible = p.Key == grupo;
+                    c.Visible = p.Key == grupo && !_filtrados.Contains(c);
             _grupoActual = grupo;
 
             // Cada grupo parte desde arriba: sin esto se queda el desplazamiento
