@@ -58,23 +58,10 @@ namespace Evvodex.Tests
             if (propia) dir = Programas.CarpetaTemporal();
             try
             {
-                File.Copy("/usr/lib/mono/4.5/csharp.exe", Path.Combine(dir, "csharp.exe"), true);
                 Directory.CreateDirectory(Path.Combine(dir, "tmp"));
-                var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "csharp.exe") + "\" -r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Evvodex.Tests.dll")
-                    + "\" -e \"Evvodex.Tests.EscenaCyroZo.Correr(\\\"" + nombre + "\\\");\"")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
-                psi.EnvironmentVariables["HOME"] = dir;
-                psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-                psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registro");
-                psi.EnvironmentVariables["TMPDIR"] = Path.Combine(dir, "tmp");
-                psi.EnvironmentVariables["DPFP_LECTOR"] = Path.Combine(dir, "lector");
-                using (Process p = Process.Start(psi))
-                {
-                    var salida = p.StandardOutput.ReadToEndAsync();
-                    var error = p.StandardError.ReadToEndAsync();
-                    if (!p.WaitForExit(120000)) p.Kill();
-                    Assert.True(salida.Result.Contains("BIEN"), nombre + ":\n" + salida.Result + error.Result);
-                }
+                Programas.Escena("EscenaCyroZo", nombre, dir, new Dictionary<string, string> {
+                    { "HOME", dir }, { "XDG_CONFIG_HOME", null }, { "TMPDIR", Path.Combine(dir, "tmp") },
+                    { "DPFP_LECTOR", Path.Combine(dir, "lector") } }, 120000);
             }
             finally { if (propia) Directory.Delete(dir, true); }
         }

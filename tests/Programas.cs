@@ -51,6 +51,30 @@ namespace Evvodex.Tests
             }
         }
 
+        /// <summary>
+        /// Runs the scene nombre of the static class clase in a Mono process of its own: Mono's
+        /// csharp.exe copied into dir, which then stands for the exe's folder, with a registry of its
+        /// own there and the environment given (a null value removes a variable). The scene prints
+        /// BIEN when all its checks pass.
+        /// </summary>
+        public static void Escena(string clase, string nombre, string dir, IDictionary<string, string> entorno, int espera)
+        {
+            File.Copy("/usr/lib/mono/4.5/csharp.exe", Path.Combine(dir, "csharp.exe"), true);
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "csharp.exe") + "\" -r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Evvodex.Tests.dll")
+                + "\" -e \"Evvodex.Tests." + clase + ".Correr(\\\"" + nombre + "\\\");\"")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registro");
+            foreach (var kv in entorno)
+                if (kv.Value == null) psi.EnvironmentVariables.Remove(kv.Key); else psi.EnvironmentVariables[kv.Key] = kv.Value;
+            using (Process p = Process.Start(psi))
+            {
+                var salida = p.StandardOutput.ReadToEndAsync();
+                var error = p.StandardError.ReadToEndAsync();
+                if (!p.WaitForExit(espera)) p.Kill();
+                Assert.True(salida.Result.Contains("BIEN"), nombre + ":\n" + salida.Result + error.Result);
+            }
+        }
+
         public static string CarpetaTemporal()
         {
             string d = Path.Combine(Path.GetTempPath(), "evvodex-prueba-" + Guid.NewGuid().ToString("N"));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -100,7 +101,6 @@ namespace Evvodex.Tests
             string dir = Programas.CarpetaTemporal();
             try
             {
-                File.Copy("/usr/lib/mono/4.5/csharp.exe", Path.Combine(dir, "csharp.exe"));
                 Directory.CreateDirectory(Path.Combine(dir, "node"));
                 Enlazar("/usr/bin/node", Path.Combine(dir, "node/node.exe"));
                 foreach (string js in new[] { "servicio.js", "nombre-empresa.js" })
@@ -111,22 +111,10 @@ namespace Evvodex.Tests
                 l.Stop();
                 if (antes != null) antes(dir);
 
-                var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "csharp.exe") + "\" -r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Evvodex.Tests.dll")
-                    + "\" -e \"Evvodex.Tests.EscenaServicios.Correr(\\\"" + nombre + "\\\");\"")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
-                psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registro");
-                psi.EnvironmentVariables["EVVODEX_ESTADO"] = dir;
-                psi.EnvironmentVariables["RUSTDESK_ESTADO"] = Path.Combine(dir, "rustdesk.conf");
-                psi.EnvironmentVariables["ESCENA_PUERTO"] = puerto.ToString();
-                psi.EnvironmentVariables["ESCENA_DIR"] = dir;
-                psi.EnvironmentVariables["PATH"] = (conRustDesk ? Path.Combine(Programas.Raiz, "stubs/bin:") : "") + "/usr/local/bin:/usr/bin:/bin";
-                using (Process p = Process.Start(psi))
-                {
-                    var salida = p.StandardOutput.ReadToEndAsync();
-                    var error = p.StandardError.ReadToEndAsync();
-                    if (!p.WaitForExit(150000)) p.Kill();
-                    Assert.True(salida.Result.Contains("BIEN"), nombre + ":\n" + salida.Result + error.Result);
-                }
+                Programas.Escena("EscenaServicios", nombre, dir, new Dictionary<string, string> {
+                    { "EVVODEX_ESTADO", dir }, { "RUSTDESK_ESTADO", Path.Combine(dir, "rustdesk.conf") },
+                    { "ESCENA_PUERTO", puerto.ToString() }, { "ESCENA_DIR", dir },
+                    { "PATH", (conRustDesk ? Path.Combine(Programas.Raiz, "stubs/bin:") : "") + "/usr/local/bin:/usr/bin:/bin" } }, 150000);
                 if (despues != null) despues(dir);
             }
             finally
