@@ -10,6 +10,14 @@ RAIZ=$(dirname "$AQUI")
 ESTADO=${EVVODEX_ESTADO:-/tmp/evvodex-entorno}
 mkdir -p "$ESTADO"
 
+# Starts a server in the background, its output in the file given, without this script's
+# descriptors (a caller's flock lock among them).
+suelto() {
+    local salida=$1; shift
+    (for f in /proc/$BASHPID/fd/*; do n=${f##*/}; [ "$n" -gt 2 ] && eval "exec $n>&-"; done
+     exec nohup "$@") </dev/null >"$salida" 2>&1 &
+}
+
 # --- packages -------------------------------------------------------------------------------
 faltan=()
 for p in mono-complete xvfb xauth libgdiplus openssl ca-certificates gcc; do
@@ -60,9 +68,7 @@ fi
 export CENTRAL_DATOS=${CENTRAL_DATOS:-$ESTADO/central.json}
 
 if ! (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then
-    # the server must not keep this script's descriptors (a caller's flock lock among them)
-    (for f in /proc/$BASHPID/fd/*; do n=${f##*/}; [ "$n" -gt 2 ] && eval "exec $n>&-"; done
-     CENTRAL_CERT="$CERT" exec nohup node "$AQUI/central/servidor.js") </dev/null >"$ESTADO/central.log" 2>&1 &
+    CENTRAL_CERT="$CERT" suelto "$ESTADO/central.log" node "$AQUI/central/servidor.js"
     for i in $(seq 1 50); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.2; done
 fi
 
@@ -75,9 +81,7 @@ sqlroot() { mysql --protocol=TCP -h 127.0.0.1 -P 3306 -u root --password="$CLAVE
 if ! sqlroot -e 'select 1' >/dev/null 2>&1; then
     if ! mysqladmin ping >/dev/null 2>&1; then
         mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
-        # the server must not keep this script's descriptors (a caller's flock lock among them)
-        (for f in /proc/$BASHPID/fd/*; do n=${f##*/}; [ "$n" -gt 2 ] && eval "exec $n>&-"; done
-         exec nohup mysqld_safe) </dev/null >"$ESTADO/mariadb.log" 2>&1 &
+        suelto "$ESTADO/mariadb.log" mysqld_safe
         for i in $(seq 1 120); do mysqladmin ping >/dev/null 2>&1 && break; sleep 0.5; done
     fi
     mysql -u root -e "ALTER USER 'root'@'localhost' IDENTIFIED VIA unix_socket OR mysql_native_password USING PASSWORD('$CLAVE_ROOT');
@@ -124,9 +128,7 @@ case ":$LD_PRELOAD:" in *":$ESTADO/balanza/modem.so:"*) ;; *) export LD_PRELOAD=
 BALANZA_PUERTO=${BALANZA_PUERTO:-/dev/ttyUSB-balanza}
 [ -w "$(dirname "$BALANZA_PUERTO")" ] || BALANZA_PUERTO=$ESTADO/balanza/ttyUSB0
 if ! { [ -f "$ESTADO/balanza/pid" ] && kill -0 "$(cat "$ESTADO/balanza/pid")" 2>/dev/null; }; then
-    # (without this script's descriptors: a caller's flock lock among them)
-    (for f in /proc/$BASHPID/fd/*; do n=${f##*/}; [ "$n" -gt 2 ] && eval "exec $n>&-"; done
-     exec nohup "$AQUI/balanza/balanza.sh" "$BALANZA_PUERTO" "$ESTADO/balanza/plato") </dev/null >"$ESTADO/balanza/log" 2>&1 &
+    suelto "$ESTADO/balanza/log" "$AQUI/balanza/balanza.sh" "$BALANZA_PUERTO" "$ESTADO/balanza/plato"
     echo $! > "$ESTADO/balanza/pid"
 fi
 cmp -s "$AQUI/servicios/consolas.conf" /etc/fonts/conf.d/35-evvodex-consolas.conf \
