@@ -447,14 +447,8 @@ namespace Evvodex.CyroZo
         // Lista de los terminales de la empresa, marcado el de este equipo.
         private TerminalItem ElegirTerminal(Empresa e, List<TerminalItem> lista)
         {
-            using (Form f = new Form())
+            using (Form f = Cuadro("Terminal de " + e.Nombre, 360, 300))
             {
-                f.Text = "Terminal de " + e.Nombre;
-                f.FormBorderStyle = FormBorderStyle.FixedDialog;
-                f.StartPosition = FormStartPosition.CenterParent;
-                f.MaximizeBox = false; f.MinimizeBox = false; f.ShowInTaskbar = false;
-                f.ClientSize = new Size(360, 300);
-                f.BackColor = Paleta.Blanco;
                 ListBox l = new ListBox();
                 l.Location = new Point(16, 16);
                 l.Size = new Size(328, 220);
@@ -468,22 +462,14 @@ namespace Evvodex.CyroZo
                 if (l.SelectedIndex < 0) l.SelectedIndex = 0;
                 l.DoubleClick += (s, ev) => f.DialogResult = DialogResult.OK;
                 f.Controls.Add(l);
-                Button ok = new Button();
-                ok.Text = "Usar este terminal";
-                ok.Location = new Point(16, 250);
-                ok.Size = new Size(160, 34);
+                Button ok = Boton(f, "Usar este terminal", 16, 250, 160);
                 ok.FlatStyle = FlatStyle.Flat;
                 ok.FlatAppearance.BorderSize = 0;
                 ok.BackColor = Paleta.Acento;
                 ok.ForeColor = Paleta.TextoSobreAcento;
                 ok.DialogResult = DialogResult.OK;
-                f.Controls.Add(ok);
-                Button no = new Button();
-                no.Text = "Cancelar";
-                no.Location = new Point(186, 250);
-                no.Size = new Size(100, 34);
+                Button no = Boton(f, "Cancelar", 186, 250, 100);
                 no.DialogResult = DialogResult.Cancel;
-                f.Controls.Add(no);
                 f.AcceptButton = ok;
                 f.CancelButton = no;
                 if (f.ShowDialog(this) != DialogResult.OK) return null;
