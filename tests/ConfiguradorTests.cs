@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -114,10 +115,13 @@ namespace Evvodex.Tests
         }
 
         // K4: the option tree, a control per type; only the changed options are saved, and they come
-        // back from the base.
+        // back from the base. The terminal's tags follow the save, so a later Guardar on the
+        // Terminal tab does not write the old values back.
         [Fact]
         public void OpcionesCambiadasSeGuardan()
         {
+            string m;
+            Assert.True(ApiCliente.GuardarTags(1, new Dictionary<string, string> { { "VTA_PRINTONSAVE", "1" } }, out m), m);
             using (VentanaConfigurador v = Abrir(1))
             {
                 Assert.Equal("Terminal", v.arbol.Nodes[0].Text);
@@ -130,6 +134,9 @@ namespace Evvodex.Tests
                 v.tabs.SelectedIndex = 1;
                 v.bOpciones.PerformClick();
                 Assert.Equal("2 opciones: Guardado en la base y en el servidor", v.estado.Text);
+                Assert.Contains(v.grilla.Rows.Cast<DataGridViewRow>(), f => "VTA_PRINTONSAVE".Equals(f.Cells[0].Value) && "0".Equals(f.Cells[1].Value));
+                v.tabs.SelectedIndex = 0;
+                v.bGuardar.PerformClick();
             }
             Assert.Equal("POS_VALE_CAJA_COPIAS\t3\nVTA_PRINTONSAVE\t0",
                 Sql("select tipo, valor from ent_esttrabajo_tags where codigo = 1 and tipo in ('POS_VALE_CAJA_COPIAS', 'VTA_PRINTONSAVE') order by tipo", BASE).Trim());
@@ -223,23 +230,27 @@ namespace Evvodex.Tests
 
         // K8 (and K1 when the central does not ask: the window opens at once): an evvodex.ini chosen
         // by hand lands beside the program, its connection in the registry, and the terminals then
-        // come from the base it names.
+        // come from the base it names. One without DATABASE is refused and leaves the good one.
         [Fact]
         public void EvvodexIniElegidoQuedaEnElRegistro()
         {
-            string ini = Path.Combine(_tmp, "elegido.ini");
+            string ini = Path.Combine(_tmp, "elegido.ini"), malo = Path.Combine(_tmp, "malo.ini");
             File.WriteAllText(ini, "[1]\nNOMBRE=Prueba\nSERVER=127.0.0.1\nDATABASE=" + BASE + "\nUSER=root\nPASSWORD=" + CLAVE + "\n");
+            File.WriteAllText(malo, "[1]\nNOMBRE=Otra\nSERVER=127.0.0.1\n");
             using (Process p = Programa("abierta-9d41c07b2e6f58a3b1d4", null))
                 try
                 {
                     Assert.True(Esperar(() => Log().Contains("ventana: 1 terminales")));
-                    Xdo("mousemove --window " + Ventana("^Cargar evvodex.ini...$") + " 20 10 click 1");
-                    Xdo("windowfocus --sync " + Ventana("^Elegir el evvodex.ini$") + " type " + ini);
-                    Xdo("key Return");
-                    Assert.True(Esperar(() => Log().Contains("ventana: 3 terminales")));
+                    foreach (string elegido in new[] { ini, malo })
+                    {
+                        Xdo("mousemove --window " + Ventana("^Cargar evvodex.ini...$") + " 20 10 click 1");
+                        Xdo("windowfocus --sync " + Ventana("^Elegir el evvodex.ini$") + " type " + elegido);
+                        Xdo("key Return");
+                        Assert.True(Esperar(() => Log().Contains(elegido == ini ? "ventana: 3 terminales" : "ventana: El evvodex.ini no tiene DATABASE en [1]")));
+                    }
                     string reg = Path.Combine(_tmp, "reg/LocalMachine/software/evvodex/conexion/values.xml");
                     Assert.True(Esperar(() => File.Exists(reg) && File.ReadAllText(reg).Contains(">" + BASE + "<")));
-                    Assert.Contains("DATABASE=" + BASE, File.ReadAllText(Path.Combine(_tmp, "app", "evvodex.ini")));
+                    Assert.Equal(File.ReadAllText(ini), File.ReadAllText(Path.Combine(_tmp, "app", "evvodex.ini")));
                 }
                 finally { p.Kill(); }
         }

@@ -322,7 +322,7 @@ namespace Evvodex.Configurador
             string mensaje;
             bool ok = ApiCliente.GuardarOpciones(cod, cambios, out mensaje);
             Mostrar(cambios.Count + " opciones: " + mensaje, !ok);
-            if (ok) CargarOpciones(cod);
+            if (ok) { CargarOpciones(cod); CargarTags(cod); }
         }
 
         string CargarTags(int cod)
@@ -409,15 +409,14 @@ namespace Evvodex.Configurador
         }
 
         /// <summary>
-        /// Takes an evvodex.ini chosen by hand: copied beside the program (where ApiCliente reads
+        /// Takes an evvodex.ini chosen by hand: when its [1] has a DATABASE, copied beside the program (where ApiCliente reads
         /// it), its [1] connection forced and saved to the registry.
         /// </summary>
         internal void CargarIni(string ruta)
         {
             try
             {
-                if (Path.GetFullPath(ruta) != Path.GetFullPath(ApiCliente.RutaIni)) File.Copy(ruta, ApiCliente.RutaIni, true);
-                string ini = ApiCliente.RutaIni;
+                string ini = ruta;
                 Conexion c = new Conexion();
                 c.Servidor = ApiCliente.ValorDeIni(ini, "1", "SERVER");
                 if (c.Servidor == "") c.Servidor = "127.0.0.1";
@@ -426,9 +425,10 @@ namespace Evvodex.Configurador
                 c.Clave = ApiCliente.ValorDeIni(ini, "1", "PASSWORD");
                 int p; int.TryParse(ApiCliente.ValorDeIni(ini, "1", "PUERTO"), out p);
                 if (p > 0) c.Puerto = p;
-                c.NombreEmpresa = ApiCliente.EmpresaDeIni();
                 c.Ok = c.Base != "";
                 if (!c.Ok) { Mostrar("El evvodex.ini no tiene DATABASE en [1]", true); return; }
+                if (Path.GetFullPath(ruta) != Path.GetFullPath(ApiCliente.RutaIni)) File.Copy(ruta, ApiCliente.RutaIni, true);
+                c.NombreEmpresa = ApiCliente.EmpresaDeIni();
                 Conexion.Forzada = c;
                 bool registro = Conexion.EscribirConexionEnRegistro();
                 CargarTerminales();
