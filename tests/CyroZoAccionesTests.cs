@@ -85,25 +85,30 @@ namespace Evvodex.Tests
         }
 
         // C10: a short PIN and two different ones are refused by the dialog; two equal ones are saved,
-        // and Beto's card then signs in with the new PIN and no longer with the old one.
+        // and Beto's card then signs in with the new PIN and no longer with the old one. Beto's PIN
+        // is the README's 8765 again at the end.
         static void C10()
         {
-            string antes = "8765", nuevo = new Random().Next(10000, 99999).ToString(), t, n, c, e;
+            string antes = "8765", nuevo = new Random().Next(10000, 99999).ToString(), token = SesionDeBeto(), t, n, c, e;
             bool global, empresa;
-            Assert.True(ClientePin.Cambiar(SesionDeBeto(), antes, 8, out global, out empresa, out e), e);
-            Abrir();
-            Esperar(() => Pagina().Contains("Ferreteria Sur"), "la empresa");
-            AccionLocal("Cambiar PIN...");
-            DialogoPin d = Dialogo<DialogoPin>();
-            List<Empresa> l;
-            Assert.Equal("El PIN debe tener entre 4 y 50 caracteres.", Pin(d, "123", "123"));
-            Assert.Equal("Los dos PIN no son iguales.", Pin(d, nuevo, nuevo + "9"));
-            Pin(d, nuevo, nuevo);
-            Esperar(() => Application.OpenForms.Cast<Form>().Any(x => x.Text == "Cambiar mi PIN" && !(x is DialogoPin)), "el aviso del PIN");
-            Assert.True(ClienteQR.Entrar(TARJETA_BETO, nuevo, out t, out n, out c, out l, out e), e);
-            Assert.Equal(BETO, c);
-            Assert.False(ClienteQR.Entrar(TARJETA_BETO, antes, out t, out n, out c, out l, out e));
-            Assert.Equal("El PIN no es correcto", e);
+            Assert.True(ClientePin.Cambiar(token, antes, 8, out global, out empresa, out e), e);
+            try
+            {
+                Abrir();
+                Esperar(() => Pagina().Contains("Ferreteria Sur"), "la empresa");
+                AccionLocal("Cambiar PIN...");
+                DialogoPin d = Dialogo<DialogoPin>();
+                List<Empresa> l;
+                Assert.Equal("El PIN debe tener entre 4 y 50 caracteres.", Pin(d, "123", "123"));
+                Assert.Equal("Los dos PIN no son iguales.", Pin(d, nuevo, nuevo + "9"));
+                Pin(d, nuevo, nuevo);
+                Esperar(() => Application.OpenForms.Cast<Form>().Any(x => x.Text == "Cambiar mi PIN" && !(x is DialogoPin)), "el aviso del PIN");
+                Assert.True(ClienteQR.Entrar(TARJETA_BETO, nuevo, out t, out n, out c, out l, out e), e);
+                Assert.Equal(BETO, c);
+                Assert.False(ClienteQR.Entrar(TARJETA_BETO, antes, out t, out n, out c, out l, out e));
+                Assert.Equal("El PIN no es correcto", e);
+            }
+            finally { Assert.True(ClientePin.Cambiar(token, antes, 8, out global, out empresa, out e), e); }
         }
 
         // C13: Ana registers her own finger with one touch and then signs in with it (PorHuella); for

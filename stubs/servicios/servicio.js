@@ -55,7 +55,7 @@ const rutas = {
         const d = leer();
         const fila = (a, b) => `<tr><td>${a}</td><td>${b}</td></tr>`;
         const servicios = Object.entries(PREDETERMINADO)
-            .map(([s, d]) => fila(s, siNo(s + '_Activo', d) ? 'activo' : 'apagado')).join('');
+            .map(([s, d]) => fila(s, siNo(s + (s === 'Publicidad' ? '_Activa' : '_Activo'), d) ? 'activo' : 'apagado')).join('');
         r({ estado: 200, tipo: 'text/html; charset=utf-8', texto: `<!doctype html><html><head><title>Panel</title></head><body>
 <h1>Panel del servicio</h1><p>Puerto ${PUERTO}, andando hace ${Math.floor(process.uptime())} s, base ${registro('SOFTWARE\\EVVODEX\\Conexion').Base || '(sin configurar)'}</p>
 <h2>Servicios</h2><table>${servicios}</table>
