@@ -409,8 +409,8 @@ namespace Evvodex.Configurador
         }
 
         /// <summary>
-        /// Takes an evvodex.ini chosen by hand: when its [1] has a DATABASE, copied beside the program (where ApiCliente reads
-        /// it), its [1] connection forced and saved to the registry.
+        /// Takes an evvodex.ini chosen by hand: when its [1] has a DATABASE, copied beside the
+        /// program (where ApiCliente reads it), its [1] connection forced and saved to the registry.
         /// </summary>
         internal void CargarIni(string ruta)
         {
