@@ -22,6 +22,7 @@ namespace Evvodex.Tests
     public class CyroZoTests
     {
         [Fact] public void C1_AbreConElNombreYLosColoresDelModulo() { Escena("C1"); }
+        [Fact] public void C1_CerrarMientrasEsperaLaHuellaTerminaElPrograma() { Escena("CerrarEsperandoLaHuella"); }
 
         [Fact]
         public void C2_EntraConCorreoYClaveYLaProximaVezEntraSola()
@@ -74,6 +75,7 @@ namespace Evvodex.Tests
     {
         const string ANA = "ana@evvodex.example", CLAVE_ANA = "ana-2026";
         static VentanaCyroZo _v;
+        static Thread _hilo;
 
         public static void Correr(string nombre)
         {
@@ -94,6 +96,17 @@ namespace Evvodex.Tests
             Esperar(() => Muestra("Huella: sin lector en este equipo"), "la entrada");
             Assert.Equal(Modulo.Actual.Nombre, En(() => _v.Text));
             Assert.Equal(Modulo.Actual.Color.ToArgb(), En(() => Todos(_v).First(c => c.Text == Modulo.Actual.Nombre && c.Parent.Dock == DockStyle.Top).Parent.BackColor.ToArgb()));
+        }
+
+        // C1, closed while the sign-in waits for a finger (inside the reader's DoEvents): Programa.Main
+        // still ends.
+        static void CerrarEsperandoLaHuella()
+        {
+            Directory.CreateDirectory(Environment.GetEnvironmentVariable("DPFP_LECTOR"));
+            Abrir();
+            Esperar(() => Muestra("Huella: apoye el dedo en el lector"), "el lector escuchando");
+            Hacer(() => _v.Close());
+            Assert.True(_hilo.Join(10000), "Programa.Main sigue corriendo");
         }
 
         // C2: a wrong password shows the server's error and stays; the right one lists the
@@ -224,9 +237,9 @@ namespace Evvodex.Tests
         static void Abrir()
         {
             MethodInfo main = typeof(VentanaCyroZo).Assembly.GetType("Evvodex.CyroZo.Programa").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            Thread hilo = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
-            hilo.SetApartmentState(ApartmentState.STA);
-            hilo.Start();
+            _hilo = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
+            _hilo.SetApartmentState(ApartmentState.STA);
+            _hilo.Start();
             for (int i = 0; i < 200 && _v == null; i++)
             {
                 Thread.Sleep(100);

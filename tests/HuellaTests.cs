@@ -77,24 +77,32 @@ namespace Evvodex.Tests
             Assert.Equal(0, codent);
         }
 
-        // "Usar la clave" ends the wait without a touch; Disponible follows the reader's presence.
+        // "Usar la clave", or closing the window, ends the wait without a touch; Disponible follows
+        // the reader's presence.
         [Fact]
-        public void UsarLaClaveCancelaYDisponibleSigueAlLector()
+        public void UsarLaClaveOCerrarLaVentanaCancelaYDisponibleSigueAlLector()
         {
-            Task.Run(() =>
+            foreach (bool cerrar in new[] { false, true })
             {
-                Form f = null;
-                for (int i = 0; i < 100 && f == null; i++)
+                Task.Run(() =>
                 {
-                    Thread.Sleep(100);
-                    try { f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.GetType().Name == "VentanaDedo"); } catch { }
-                }
-                if (f != null) f.BeginInvoke((Action)(() => f.Controls.OfType<Button>().First(b => b.Text == "Usar la clave").PerformClick()));
-                else Tocar("sin ventana: la prueba no se cuelga");
-            });
-            int codent; string nombre, error;
-            Assert.False(Huella.Pedir("Configurador", "[]", out codent, out nombre, out error));
-            Assert.Equal("Cancelado por el usuario", error);
+                    Form f = null;
+                    for (int i = 0; i < 100 && f == null; i++)
+                    {
+                        Thread.Sleep(100);
+                        try { f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.GetType().Name == "VentanaDedo"); } catch { }
+                    }
+                    if (f == null) { Tocar("sin ventana: la prueba no se cuelga"); return; }
+                    if (!cerrar) { f.BeginInvoke((Action)(() => f.Controls.OfType<Button>().First(b => b.Text == "Usar la clave").PerformClick())); return; }
+                    f.BeginInvoke((Action)f.Close);
+                    Thread.Sleep(3000);
+                    // A wait that outlives its window would hang Pedir: a touch ends it, and the check fails.
+                    if (!f.IsDisposed) Tocar("la espera siguio");
+                });
+                int codent; string nombre, error;
+                Assert.False(Huella.Pedir("Configurador", "[]", out codent, out nombre, out error));
+                Assert.Equal("Cancelado por el usuario", error);
+            }
 
             Assert.True(Huella.Disponible());
             Directory.Delete(_lector);

@@ -65,6 +65,8 @@ namespace Evvodex.Comun {
       Controls.Add(usar); CancelButton = usar;
       // Cancelar sets the reader's event, which ends the wait loop in Capturar.
       usar.Click += delegate { _huella.Cancelar(); };
+      // Closing the window cancels too: under Mono it hides while Capturar still waits.
+      FormClosing += delegate { _huella.Cancelar(); };
 
       Shown += delegate {
         // animación de "pulso" mientras captura; el drenado se hace en Capturar()

@@ -31,6 +31,7 @@ namespace Evvodex.CyroZo
         readonly List<Pestana> _listas = new List<Pestana>();   // ya avisaron AlEstarListo
         Pestana _activa;
         LectorHuella _lector;
+        bool _esperando, _cerrarTrasEspera;   // la huella se espera dentro de un DoEvents
 
         Panel _barra;
         FlowLayoutPanel _fila;
@@ -67,6 +68,9 @@ namespace Evvodex.CyroZo
             };
             FormClosing += (s, e) =>
             {
+                // Cerrada dentro de la espera, Mono pierde la salida del bucle principal: se cierra
+                // de nuevo cuando la espera termina.
+                if (_esperando) { e.Cancel = _cerrarTrasEspera = true; DetenerLector(); return; }
                 DetenerLector();
                 foreach (Pestana p in _pestanas.ToArray()) CerrarPestana(p);
             };
@@ -273,7 +277,10 @@ namespace Evvodex.CyroZo
                 LectorHuella lector = _lector;
                 if (lector == null) return;
                 byte[] muestra = null;
+                _esperando = true;
                 try { muestra = lector.Capturar(0); } catch { }
+                _esperando = false;
+                if (_cerrarTrasEspera) { Close(); return; }
                 if (muestra == null || lector != _lector) return;
                 HuellaLeida(muestra);
             }));
