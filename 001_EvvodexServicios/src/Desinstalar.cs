@@ -183,12 +183,12 @@ namespace Evvodex.Servicios
                 }
 
                 // The output is matched case-insensitively against English and Spanish success
-                // words; anything else, including Correr's "ERROR: ..." text, is printed and
-                // counted.
+                // words; anything else, including sc's "[SC] ... FAILED" or "ERROR" lines and
+                // Correr's "ERROR: ..." text, is printed and counted.
                 string sl = Correr("sc.exe", "delete \"" + nombre + "\"");
                 if (sl.ToLowerInvariant().Contains("success") ||
                     sl.ToLowerInvariant().Contains("correctamente") ||
-                    sl.ToLowerInvariant().Contains("[sc]"))
+                    sl.ToLowerInvariant().Contains("[sc] deleteservice correcto"))
                 {
                     Console.WriteLine("  servicio " + nombre + " borrado");
                 }
@@ -203,7 +203,7 @@ namespace Evvodex.Servicios
             string bin = Path.GetDirectoryName(
                 System.Reflection.Assembly.GetExecutingAssembly().Location);
             // A server.js next to this exe marks its folder as the install folder; otherwise it
-            // uses the same fixed folder BuscarArchivos searched.
+            // uses the fixed folder, as BuscarArchivos did.
             if (!File.Exists(Path.Combine(bin, "server.js")))
                 bin = @"C:\Program Files (x86)\AlriRa\Bin";
 
@@ -285,7 +285,8 @@ namespace Evvodex.Servicios
                         foreach (var i in Intocables)
                             if (string.Equals(i, s, StringComparison.OrdinalIgnoreCase))
                                 intocable = true;
-                        if (!intocable)
+                        // Windows no distingue mayusculas en el nombre: el mismo servicio va una vez
+                        if (!intocable && !lista.Exists(l => l.StartsWith(s + " ", StringComparison.OrdinalIgnoreCase)))
                             lista.Add(s + "  (" + sc.DisplayName + ", " + sc.Status + ")");
                     }
                 }
@@ -321,8 +322,11 @@ namespace Evvodex.Servicios
         private static System.Collections.Generic.List<string> BuscarArchivos()
         {
             var lista = new System.Collections.Generic.List<string>();
-            // Fixed folder, independent of where this exe runs, and only existence is checked.
-            string bin = @"C:\Program Files (x86)\AlriRa\Bin";
+            // The folder the cleanup uses: this exe's when a server.js is beside it, otherwise the
+            // fixed one; only existence is checked.
+            string bin = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            if (!File.Exists(Path.Combine(bin, "server.js")))
+                bin = @"C:\Program Files (x86)\AlriRa\Bin";
             foreach (string a in ArchivosViejos)
             {
                 try
