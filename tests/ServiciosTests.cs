@@ -80,6 +80,8 @@ namespace Evvodex.Tests
             });
         }
 
+        [Fact] public void S8_SinClaveSePoneLaPrimera() { Escena("S8SinClave"); }
+
         [Fact] public void S9_VerElRegistroYSalir() { Escena("S9"); }
         [Fact] public void S10_PuertoDelServidor() { Escena("S10"); }
         [Fact] public void S11_CentralYEmpresa() { Escena("S11"); }
@@ -331,6 +333,22 @@ namespace Evvodex.Tests
             Assert.Equal(12, clave.Length);
             Assert.Contains(clave, nueva);
             Assert.True(RustDesk.Corriendo());
+        }
+
+        // RustDesk just installed, with no permanent key yet: the key item sets the first one.
+        static void S8SinClave()
+        {
+            Tray t = new Tray();
+            ToolStripMenuItem item = C<ToolStripMenuItem>(t, "_itemClave");
+            Assert.EndsWith("(sin clave)", item.Text);
+            string aviso = null, nueva = null;
+            Caja(DialogResult.OK, m => { aviso = m; Caja(DialogResult.OK, m2 => nueva = m2); });
+            item.PerformClick();
+            Assert.Contains("Todavia no tiene clave permanente", aviso);
+            string clave = RustDesk.Clave();
+            Assert.Equal(12, clave.Length);
+            Assert.Contains(clave, nueva);
+            Assert.EndsWith("(tiene clave)", item.Text);
         }
 
         static void S9()

@@ -130,9 +130,9 @@ namespace Evvodex.Servicios
             {
                 using (RegistryKey raiz = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EVVODEX\\Empresa"))
                 {
-                    // With no company root key this returns from Leer itself, so nothing is sorted
-                    // or painted and no lookup starts.
-                    if (raiz == null) return;
+                    // With no company root key this paints the empty list and returns from Leer
+                    // itself, so nothing is sorted and no lookup starts.
+                    if (raiz == null) { Pintar(); return; }
                     foreach (string cod in raiz.GetSubKeyNames())
                     {
                         int codigo;
@@ -181,6 +181,9 @@ namespace Evvodex.Servicios
 
         private void LeerNombresReales()
         {
+            // The list this lookup fills: a later Leer puts a new one in _bases and leaves this
+            // one alone.
+            System.Collections.Generic.List<BaseEsclava> bases = _bases;
             try
             {
                 // Builds the JSON array by hand, one object per base, with each string passed
@@ -188,9 +191,9 @@ namespace Evvodex.Servicios
                 System.Text.StringBuilder entrada = new System.Text.StringBuilder();
                 entrada.Append("[");
                 int i;
-                for (i = 0; i < _bases.Count; i++)
+                for (i = 0; i < bases.Count; i++)
                 {
-                    BaseEsclava b = _bases[i];
+                    BaseEsclava b = bases[i];
                     if (i > 0) entrada.Append(",");
                     entrada.Append("{\"codigo\":" + b.Codigo);
                     entrada.Append(",\"base\":\"" + Esc(b.Base) + "\"");
@@ -225,19 +228,21 @@ namespace Evvodex.Servicios
 
                 using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(info))
                 {
-                    // Closing input lets the script see end of stream. Output is read to the end
-                    // before the 20-second WaitForExit.
+                    // Closing input lets the script see end of stream. Output and errors are read
+                    // while the script runs, and one that takes over 20 seconds is ended unread.
                     p.StandardInput.Write(entrada.ToString());
                     p.StandardInput.Close();
-                    string salida = p.StandardOutput.ReadToEnd();
-                    p.WaitForExit(20000);
+                    System.Threading.Tasks.Task<string> leida = p.StandardOutput.ReadToEndAsync();
+                    p.StandardError.ReadToEndAsync();
+                    if (!p.WaitForExit(20000)) { try { p.Kill(); } catch { } return; }
+                    string salida = leida.Result;
                     // Empty output leaves every row unread.
                     if (salida == "") return;
 
                     // Una por empresa: si una falla, las demas se quedan y el nombre queda
                     // el que puso el instalador.
                     int alguna = 0;
-                    foreach (BaseEsclava b in _bases)
+                    foreach (BaseEsclava b in bases)
                     {
                         // The code is searched as a quoted key, and the text up to the next
                         // closing brace becomes its object. For example, {"3":{"nombre":"X"}}
@@ -265,7 +270,7 @@ namespace Evvodex.Servicios
                         b.Leida = true;
                         alguna++;
                     }
-                    Anotar("info leida: " + alguna + " de " + _bases.Count);
+                    Anotar("info leida: " + alguna + " de " + bases.Count);
 
                     try
                     {
@@ -488,8 +493,9 @@ namespace Evvodex.Servicios
         {
             if (_lista.SelectedItems.Count == 0) return;
             BaseEsclava b = (BaseEsclava) _lista.SelectedItems[0].Tag;
-            // Only bases marked local can be opened from here; any other row returns silently.
-            if (b == null || !b.Esclava) return;
+            // Only bases marked local can be opened from here; any other row says so and returns.
+            if (b == null) return;
+            if (!b.Esclava) { DiAviso("Desde acá sólo se abren las bases de este equipo"); return; }
             if (b.Base == _abierta)
             {
                 DiBien("Ya está abierta");

@@ -58,7 +58,7 @@ namespace Evvodex.Servicios
             bool activo = r.SiNo("ok", true);
             _lSalud.Text = activo ? "en línea" : "apagado";
             _lSalud.ForeColor = activo ? Verde : Tenue;
-            DiBien("El servidor de vales está en línea");
+            if (activo) DiBien("El servidor de vales está en línea"); else DiAviso("El servidor de vales está apagado");
 
             // El vale que está abierto en este momento
             Respuesta a = Http.Get("/api/vales/abierto", 8);

@@ -430,9 +430,9 @@ namespace Evvodex.Servicios
                 if (_itemClave != null)
                 {
                     // Asks only whether a key exists; the key text never reaches the menu. The
-                    // item is enabled only when RustDesk is installed and Clave is not empty.
+                    // item is enabled whenever RustDesk is installed, so a first key can be set too.
                     bool tiene = RustDesk.Instalado() && RustDesk.Clave() != "";
-                    _itemClave.Enabled = tiene;
+                    _itemClave.Enabled = RustDesk.Instalado();
                     _itemClave.Text = "Rehacer la clave de soporte..."
                         + (tiene ? "   (tiene clave)" : "   (sin clave)");
                     _itemClave.ToolTipText = tiene
@@ -444,8 +444,10 @@ namespace Evvodex.Servicios
                 // El glifo cambia con lo que hay prendido.
                 //
                 Icon viejo = _icono.Icon;
-                // Glyph and tooltip are rebuilt on every tick from the current state.
+                // Glyph and tooltip are rebuilt on every tick from the current state; the old
+                // glyph is released once replaced.
                 _icono.Icon = _servicios.Icono(32);
+                if (viejo != null) viejo.Dispose();
 
                 // Counts active entries: three on gives the tooltip "EVVODEX Servicios - 3
                 // activo(s)", 32 characters, under the 63-character limit.

@@ -148,11 +148,13 @@ namespace Evvodex.Servicios
             // Mono no levanta DataReceived fuera de Windows: ahí el mismo reloj recoge lo que llegó.
             _reloj.Tick += (sender, args) => { if (Environment.OSVersion.Platform == PlatformID.Unix && _puerto != null && _puerto.IsOpen && _puerto.BytesToRead > 0) AlRecibir(_puerto, null); };
             // The timer runs from construction even with the port closed, repainting from whatever
-            // values are stored.
+            // values are stored, until the window closes.
             _reloj.Start();
             // Also covers closes that skip the Cerrar button, such as the title bar's close box,
             // so every close path releases the port.
             FormClosing += (sender, args) => Parar();
+            // Once closed, the timer stops and is released with the window.
+            FormClosed += (sender, args) => _reloj.Dispose();
         }
 
         /// <summary>
@@ -267,7 +269,9 @@ namespace Evvodex.Servicios
                 MatchCollection todos = Regex.Matches(_acumulado.ToString(), patron);
                 // The last match is the most recent reading in the buffer.
                 Match m = todos.Count > 0 ? todos[todos.Count - 1] : Match.Empty;
-                if (m.Success)
+                // A chunk that adds nothing to that match, such as its line ending alone, brings
+                // no new reading.
+                if (m.Success && m.Index + m.Length > _acumulado.Length - trozo.Length)
                 {
                     // The pattern needs a group 1; without one Value is empty, parsing fails and
                     // the chunk changes nothing. A decimal comma becomes a dot, so "0,750" parses
@@ -278,9 +282,8 @@ namespace Evvodex.Servicios
                     {
                         // Only positive equal readings count, so an empty scale is never steady.
                         // Example: readings 1.250, 1.250, 1.250 after a different one leave
-                        // _repetido at 0, 1, 2, and the third sets _estable. The last match is
-                        // re-read on every chunk, so a chunk with no new number also counts as a
-                        // repeat.
+                        // _repetido at 0, 1, 2, and the third sets _estable. A chunk with no new
+                        // number is not counted, as said above.
                         if (peso == _ultimoPeso && peso > 0) _repetido++; else _repetido = 0;
                         _ultimoPeso = peso;
                         // estable = el mismo peso tres veces seguidas
