@@ -62,8 +62,9 @@ namespace Evvodex.Tests
             Assert.Equal(ANA, En(() => Campo<TextBox>(d, "_txtEmail").Text));
         }
 
-        // C8: the employee search finds by RUT (dots and check digit) and by name, says when nothing
-        // matches, and opens the chosen person's record; the POS page's request opens the client search.
+        // C8: the employee search finds by RUT (check digit after a dash, with or without dots) and by
+        // name, says when nothing matches, and opens the chosen person's record; the POS page's
+        // request opens the client search.
         static void C8()
         {
             SesionGuardada(7);
@@ -72,6 +73,7 @@ namespace Evvodex.Tests
             AccionLocal("Buscar funcionario...");
             DialogoBuscar b = Dialogo<DialogoBuscar>();
             Assert.Equal("1 encontrado.", BuscarEn(b, "16.444.555-0"));
+            Assert.Equal("1 encontrado.", BuscarEn(b, "16444555-0"));
             Assert.Equal("No se encontro nadie con \"Carla\".", BuscarEn(b, "Carla"));
             Assert.Equal("1 encontrado.", BuscarEn(b, "diego"));
             ClicEn(b, "Aceptar");

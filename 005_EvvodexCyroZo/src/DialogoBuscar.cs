@@ -2,7 +2,7 @@
  * Lets the cashier search for customers or staff and open the chosen person's record. The
  * constructor normalizes its arguments, and Armar builds the title area, search box, criterion
  * labels, status line, result list and an Aceptar/Cancelar footer. Buscar calls
- * ClienteHuella.Buscar with the token, company, mode and trimmed term, keeps the returned list in
+ * ClienteHuella.Buscar with the token, company, mode, trimmed term and criterion, keeps the list in
  * _datos and adds one row per entry in the same order. VerFicha relies on that order to map the
  * selected row back to its record, asks ClienteHuella.UrlFicha for a URL and shows it in a modal
  * DialogoFicha. _criterio holds the criterion chosen by clicking a label or pressing F3, F4, F5 or
@@ -289,7 +289,7 @@ namespace Evvodex.CyroZo
             try
             {
                 string error;
-                var lista = ClienteHuella.Buscar(_token, _empresa, _modo, termino, out error);
+                var lista = ClienteHuella.Buscar(_token, _empresa, _modo, termino, out error, _criterio);
                 if (lista == null || lista.Count == 0)
                 {
                     // A null or empty list shows the returned error text if there is one;

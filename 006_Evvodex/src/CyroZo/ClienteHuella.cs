@@ -11,22 +11,29 @@ namespace Evvodex.CyroZo
     {
         public const string URL = "https://servidor-caja.example/caja/api/cliente-huella.php";
 
-        public static List<ClienteEmpresa> Buscar(string token, int empresa, string modo, string texto, out string error)
+        public static List<ClienteEmpresa> Buscar(string token, int empresa, string modo, string texto, out string error,
+                                                  string criterio = "")
         {
-            return Buscar(token, empresa, modo, texto, out error, out _);
+            return Buscar(token, empresa, modo, texto, out error, out _, criterio);
         }
         public static List<ClienteEmpresa> Buscar(string token, int empresa, string modo, string texto, out string error,
-                                                  out bool puedeFicha)
+                                                  out bool puedeFicha, string criterio = "")
         {
             error = "";
             puedeFicha = false;
             var lista = new List<ClienteEmpresa>();
 
-            // el RUT entra con o sin guion: se pasa a solo digitos, que es como esta en la base
+            // el RUT entra con o sin guion: se pasa a solo digitos, que es como esta en la base;
+            // lo que sigue al guion es el digito verificador y no va
             string soloNumeros = "";
             foreach (char c in texto)
+            {
+                if (c == '-') break;
                 if (c >= '0' && c <= '9') soloNumeros += c;
-            bool rutPuro = soloNumeros.Length >= 6 && soloNumeros.Length >= texto.Length - 2;
+            }
+            // con el criterio "rut" va como RUT y con "codigo" como texto; si no, se ve por lo escrito
+            bool rutPuro = criterio == "rut" ? soloNumeros != ""
+                         : criterio != "codigo" && soloNumeros.Length >= 6 && soloNumeros.Length >= texto.Length - 2;
 
             string cuerpo = "{\"accion\":\"buscar\",\"token\":\"" + ClienteLogin.Json(token) + "\",\"empresa\":"
                           + empresa + ",\"filtro\":\"" + modo + "\",";

@@ -209,7 +209,7 @@ module.exports = {
         if (f.accion === 'buscar') {
             const texto = sinTildes(f.buscar || f.texto), digitos = texto.replace(/[^0-9k]/g, '');
             const hallados = personas.filter(x => x.tipo === f.filtro && (
-                f.rut !== undefined ? esRut(x, String(f.rut)) :
+                f.rut !== undefined ? x.rut === +f.rut :
                 f.email !== undefined ? sinTildes(x.email) === sinTildes(f.email) :
                 texto !== '' && (sinTildes(x.nombre).includes(texto) || String(x.codigo) === texto ||
                     (digitos.length >= 6 && esRut(x, digitos)))));
