@@ -114,6 +114,27 @@ namespace Evvodex.Tests
             Assert.Contains("\"" + BASE + "\": 3", File.ReadAllText(Path.Combine(_tmp, "evvodex", "caja.json")));
         }
 
+        // K2: the connection that the installation's caja.js gives keeps its port, and a caja.js
+        // that writes much to stderr ends the call, as it does for an ENC: value it deciphers.
+        [Fact]
+        public void CajaJsDaLaConexionConSuPuertoYDescifra()
+        {
+            string js = Path.Combine(Bin, "caja.js");
+            File.WriteAllText(js, "const aviso = () => process.stderr.write('aviso de caja.js\\n'.repeat(8000));\nmodule.exports = {\n"
+                + "  conexionDeLaBase: () => { aviso(); return { host: '127.0.0.1', base: '" + BASE + "', usuario: 'root', clave: 'x', puerto: 3307 }; },\n"
+                + "  descifrarIni: (v) => { aviso(); return v.substring(4); }\n};\n");
+            try
+            {
+                var conexion = System.Threading.Tasks.Task.Run(() => Evvodex.Comun.Caja.ConexionDeLaBase());
+                Assert.True(conexion.Wait(20000), "ConexionDeLaBase sigue esperando a caja.js");
+                Assert.Equal("127.0.0.1 " + BASE + " 3307", conexion.Result.Host + " " + conexion.Result.Base + " " + conexion.Result.Puerto);
+                var clave = System.Threading.Tasks.Task.Run(() => Evvodex.Comun.Caja.DescifrarIni("ENC:secreto"));
+                Assert.True(clave.Wait(20000), "DescifrarIni sigue esperando a caja.js");
+                Assert.Equal("secreto", clave.Result);
+            }
+            finally { File.Delete(js); }
+        }
+
         // K4: the option tree, a control per type; only the changed options are saved, and they come
         // back from the base. The terminal's tags follow the save, so a later Guardar on the
         // Terminal tab does not write the old values back.

@@ -74,8 +74,8 @@ namespace Evvodex.Comun
         }
 
         /// <summary>
-        /// Builds display text only. It names the HKEY_CURRENT_USER path even though LeerRegistro
-        /// checks HKEY_LOCAL_MACHINE first, and it shows "&lt;base&gt;" when the name is empty.
+        /// Builds display text only. It names the HKEY_CURRENT_USER path, which LeerRegistro checks
+        /// first, and it shows "&lt;base&gt;" when the name is empty.
         /// </summary>
         public static string DondeSeGuarda(string baseDatos)
         {
@@ -128,7 +128,7 @@ namespace Evvodex.Comun
 
         /// <summary>
         /// The value is stored as text, so it is parsed with LeerEntero. A value of "27" gives 27,
-        /// while "abc" gives 0 and moves the search on to HKCU. Any exception, such as a permission
+        /// while "abc" gives 0 and moves the search on to HKLM. Any exception, such as a permission
         /// error, yields 0.
         /// </summary>
         public static int LeerRegistro(string baseDatos)
@@ -136,14 +136,15 @@ namespace Evvodex.Comun
             if (!UsaRegistro) return 0;
             try
             {
-                // Primero el alcance del equipo (HKLM) y, si no lo hubiera, el propio (HKCU).
-                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(RUTA_NROCAJA))
+                // Primero el alcance propio (HKCU) y, si no lo hubiera, el del equipo (HKLM):
+                // sin permisos de maquina SetNroCaja solo alcanza a escribir el propio.
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RUTA_NROCAJA))
                     if (k != null)
                     {
                         int n = LeerEntero(Convert.ToString(k.GetValue(baseDatos)));
                         if (n > 0) return n;
                     }
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RUTA_NROCAJA))
+                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(RUTA_NROCAJA))
                     if (k != null)
                     {
                         int n = LeerEntero(Convert.ToString(k.GetValue(baseDatos)));
@@ -583,7 +584,7 @@ namespace Evvodex.Comun
                 // prints one JSON line with short keys h, b, u, p and n.
                 string codigo = "const c=require(process.env.CAJA_JS).conexionDeLaBase(process.env.CAJA_CARPETA);"
                     + "console.log(JSON.stringify({h:String(c.host||''),b:String(c.base||''),"
-                    + "u:String(c.usuario||''),p:String(c.clave||''),n:Number(c.puerto)||3306}));";
+                    + "u:String(c.usuario||''),p:String(c.clave||''),n:String(Number(c.puerto)||3306)}));";
                 ProcessStartInfo psi = new ProcessStartInfo {
                     FileName = node,
                     Arguments = "-e \"" + codigo.Replace("\"", "\\\"") + "\"",
@@ -599,9 +600,12 @@ namespace Evvodex.Comun
                 psi.EnvironmentVariables["CAJA_CARPETA"] = Carpeta.Replace("\\", "/");
                 using (Process pr = Process.Start(psi))
                 {
-                    // Reading stdout to the end before WaitForExit avoids a stall when the child
-                    // fills the output pipe. ReadToEnd returns only once the stream closes.
-                    string sal = pr.StandardOutput.ReadToEnd();
+                    // Stderr is drained so a long message cannot fill its pipe and stop the child.
+                    // Stdout is read to its end, waiting at most 15 s for it to close, before
+                    // WaitForExit, so a child that fills the output pipe does not stall.
+                    pr.BeginErrorReadLine();
+                    System.Threading.Tasks.Task<string> lectura = pr.StandardOutput.ReadToEndAsync();
+                    string sal = lectura.Wait(15000) ? lectura.Result : "";
                     pr.WaitForExit(15000);
                     sal = (sal ?? "").Trim();
                     // Output that does not start with '{', such as an error message, leaves every
@@ -757,10 +761,12 @@ namespace Evvodex.Comun
                 psi.EnvironmentVariables["CAJA_VALOR"] = v;
                 using (Process pr = Process.Start(psi))
                 {
-                    string sal = pr.StandardOutput.ReadToEnd();
+                    pr.BeginErrorReadLine();
+                    System.Threading.Tasks.Task<string> lectura = pr.StandardOutput.ReadToEndAsync();
+                    string sal = lectura.Wait(12000) ? lectura.Result : "";
                     pr.WaitForExit(12000);
-                    // Anything node writes to stderr is ignored, so a failed decryption comes back
-                    // as an empty string.
+                    // Anything node writes to stderr is drained and ignored, so a failed decryption
+                    // or a node that does not answer within 12 s comes back as an empty string.
                     return (sal ?? "").Trim();
                 }
             }

@@ -31,6 +31,7 @@ namespace Evvodex.Comun {
         _lector.StartCapture();
       } catch (Exception e) {
         _ultimoError = "No se pudo abrir el lector: " + e.Message;
+        _listo.Close(); _listo = null;
         return null;
       }
       // DoEvents keeps the dialog's button and timer working during the wait. Cancelar sets the
@@ -41,6 +42,7 @@ namespace Evvodex.Comun {
       }
       try { _lector.StopCapture(); } catch { }
       _lector = null;
+      _listo.Close(); _listo = null;
       return _muestra;
     }
 
@@ -67,6 +69,7 @@ namespace Evvodex.Comun {
         }
       } catch (Exception e) {
         _ultimoError = "muestra ilegible: " + e.Message;
+        if (_listo != null) _listo.Set();
       }
     }
   }

@@ -354,14 +354,15 @@ namespace Evvodex.CyroZo
         // Se descarta la huella que haya quedado guardada antes de abrir la ventana.
         lector.Ultima = null;
         // Suppliers are searched by text only, so the reader is started just for customers and
-        // sellers; whether it started is only logged.
+        // sellers; whether it started is logged and shown.
+        bool arranco = false;
         if (!esProv)
         {
-          bool arranco = lector.Empezar();
+          arranco = lector.Empezar();
           Log("lector: disponible=" + lector.Disponible() + "  empezar=" + arranco);
           if (!arranco) Log("  -> el lector NO arranco: puede estar tomado por otra ventana");
         }
-        if (!esProv) { est.Text = "Lector listo: ponga el dedo cuando quiera"; }
+        if (!esProv) { est.Text = arranco ? "Lector listo: ponga el dedo cuando quiera" : "Lector no disponible: escriba el RUT o el nombre"; }
         reloj.Tick += delegate(object ss, EventArgs ee)
         {
           // Ultima holds a base64 sample. Taking it and nulling it first means each sample is

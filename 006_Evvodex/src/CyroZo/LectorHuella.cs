@@ -36,6 +36,7 @@ namespace Evvodex.CyroZo
             _muestra = null;
             _ultimoError = null;
             _cancelado = false;
+            if (_listo != null) _listo.Close();
             _listo = new ManualResetEvent(false);
             try
             {

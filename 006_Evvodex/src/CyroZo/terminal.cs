@@ -57,18 +57,18 @@ namespace Evvodex.CyroZo
         }
 
         /// <summary>
-        /// The order sets read priority: machine-wide 64-bit view, machine-wide 32-bit, then
-        /// current-user 64-bit and 32-bit. Writes go to all four roots, so a machine-wide write
-        /// that fails for lack of rights can still land under the current user.
+        /// The order sets read priority: current-user 64-bit view, current-user 32-bit, then
+        /// machine-wide 64-bit and 32-bit. Writes go to all four roots, so a machine-wide write
+        /// that fails for lack of rights can still land under the current user, which is read first.
         /// </summary>
         static IEnumerable<RegistryKey> Raices()
         {
             // Se lee primero la vista de 64 bits.
             return new List<RegistryKey>() {
-                RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64),
-                RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32),
                 RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64),
-                RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32)
+                RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32),
+                RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64),
+                RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)
             };
         }
 
