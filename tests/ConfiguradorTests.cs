@@ -97,6 +97,24 @@ namespace Evvodex.Tests
                 finally { motor.Kill(); }
         }
 
+        // K2: a terminal name with accents comes back whole, whatever the console's code page (850
+        // on a Spanish Windows, which a child's output is read with unless told otherwise).
+        [Fact]
+        public void NombreConAcentosSeLeeEntero()
+        {
+            string nombre = "Caja \u00d1u\u00f1oa";
+            Sql("update ent_esttrabajo set nombre = _utf8mb4 x'" + BitConverter.ToString(System.Text.Encoding.UTF8.GetBytes(nombre)).Replace("-", "")
+                + "' where codigo = 2", BASE);
+            System.Text.Encoding consola = Console.OutputEncoding;
+            Console.OutputEncoding = System.Text.Encoding.GetEncoding(850);
+            try
+            {
+                string error;
+                Assert.Equal(nombre, ApiCliente.ListarTerminales(out error).First(t => t.Codigo == 2).Nombre);
+            }
+            finally { Console.OutputEncoding = consola; }
+        }
+
         // K3: this PC takes the chosen terminal in its registry store, config.json and pos.ini.
         [Fact]
         public void EsteEquipoQuedaEnElTerminalElegido()
@@ -165,6 +183,18 @@ namespace Evvodex.Tests
             Assert.Equal("0", ApiCliente.LeerTags(1, out error)["VTA_PRINTONSAVE"]);
             using (VentanaConfigurador v = Abrir(1))
                 Assert.False(((CheckBox)ControlDe(v, "VTA_PRINTONSAVE")).Checked);
+        }
+
+        // K4: each option has one control in the tree, so an edit has no stale twin to lose to.
+        [Fact]
+        public void CadaOpcionTieneUnSoloControl()
+        {
+            using (VentanaConfigurador v = Abrir(1))
+            {
+                List<string> claves = v.panelOpciones.Controls.Cast<Control>().SelectMany(p => p.Controls.Cast<Control>())
+                    .Select(c => c.Name).Where(n => n != "").ToList();
+                Assert.Equal(claves.Distinct(StringComparer.OrdinalIgnoreCase), claves);
+            }
         }
 
         // K5: the terminal's "ajustes" from the central, a new one saved to the base and the central.
@@ -245,6 +275,20 @@ namespace Evvodex.Tests
                     Xdo("type prueba-1");
                     Xdo("key Return");
                     Assert.True(Esperar(() => Log().Contains("ventana abierta")));
+                }
+                finally { p.Kill(); }
+        }
+
+        // K1: when the central gives no answer to the question (here it does not know the key), RUT
+        // and password are asked instead of letting the user in.
+        [Fact]
+        public void SinRespuestaDeLaCentralPideLaClave()
+        {
+            using (Process p = Programa("desconocida-0c5e2a9f7b13", null))
+                try
+                {
+                    Ventana("^EVVODEX - Seguridad$");
+                    Assert.DoesNotContain("ventana abierta", Log());
                 }
                 finally { p.Kill(); }
         }

@@ -880,14 +880,16 @@ namespace Evvodex.Configurador
                 using (Process p = Process.Start(psi))
             {
                     // stderr is read to the end first, then up to 20 seconds are allowed for the
-                    // process to exit.
+                    // process to exit; stdout is drained unread, so a statement that prints does
+                    // not block mysql.
+                    p.StandardOutput.ReadToEndAsync();
                     string errores = p.StandardError.ReadToEnd();
                     p.WaitForExit(20000);
 
                     // The client warns when a password is given on the command line; removing that
-                    // phrase and skipping lines that start with Warning leaves only real errors,
+                    // line and skipping lines that start with Warning leaves only real errors,
                     // so a clean run returns "".
-                    errores = errores.Replace("Warning: Using a password", "").Trim();
+                    errores = System.Text.RegularExpressions.Regex.Replace(errores, ".*Using a password on the command line interface can be insecure.*", "").Trim();
 
                     foreach (string linea in errores.Split('\n'))
                     {
@@ -1032,7 +1034,7 @@ namespace Evvodex.Configurador
 
                     // Unlike EjecutarEnLaBase, a null stderr is tolerated, and real errors get a
                     // 'mysql: ' prefix so the user can tell which path produced them.
-                    errores = (errores ?? "").Replace("Warning: Using a password", "").Trim();
+                    errores = System.Text.RegularExpressions.Regex.Replace(errores ?? "", ".*Using a password on the command line interface can be insecure.*", "").Trim();
 
                     foreach (string linea in errores.Split('\n'))
                     {

@@ -187,6 +187,7 @@ namespace Evvodex.Configurador
                 psi.RedirectStandardError = true;
                 // Output is captured instead of shown, and no console window appears.
                 psi.CreateNoWindow = true;
+                psi.StandardOutputEncoding = Encoding.UTF8;
                 // La empresa es la de la terminal segun ent_esttrabajo y ent_empresas.
                 string sql;
                 if (terminal > 0)
@@ -322,7 +323,7 @@ namespace Evvodex.Configurador
                         if (database != "")
                         {
                             bool esta = (activa == "1");
-                            if (!hayActiva || esta)
+                            if (!hayActiva)
                             {
                                 fNombre = nombre; fServidor = server; fBase = database;
                                 fUsuario = user; fClave = password; fPuerto = puerto;
@@ -694,6 +695,7 @@ namespace Evvodex.Configurador
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     CreateNoWindow = true,
+                    StandardOutputEncoding = Encoding.UTF8,
                 }))
                 {
                     string salida = p.StandardOutput.ReadToEnd();
@@ -701,7 +703,7 @@ namespace Evvodex.Configurador
                     p.WaitForExit(20000);
                     // The removed text does not count as an error; anything else left on standard
                     // error makes the result "".
-                    errores = errores.Replace("Warning: Using a password", "").Trim();
+                    errores = System.Text.RegularExpressions.Regex.Replace(errores, ".*Using a password on the command line interface can be insecure.*", "").Trim();
                     if (errores != "")
                     {
                         // Only the first 160 characters of the error text are logged.
@@ -739,10 +741,11 @@ namespace Evvodex.Configurador
                     CreateNoWindow = true,
                 }))
                 {
-                    // Only standard error is read; standard output is never read.
+                    // Standard output is drained unread, so a statement that prints does not block mysql.
+                    p.StandardOutput.ReadToEndAsync();
                     string errores = p.StandardError.ReadToEnd();
                     p.WaitForExit(20000);
-                    errores = errores.Replace("Warning: Using a password", "");
+                    errores = System.Text.RegularExpressions.Regex.Replace(errores, ".*Using a password on the command line interface can be insecure.*", "");
                     errores = errores.Trim();
                     return errores;
                 }

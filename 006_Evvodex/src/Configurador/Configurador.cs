@@ -85,7 +85,7 @@ namespace Evvodex.Configurador
         /// <summary>
         /// Comprueba si hay que pedir el RUT y la clave antes de dejar entrar al
         /// configurador. La decisión la toma la API, no este código. Si la llamada falla
-        /// se deja entrar: lo contrario bloquearía la tienda cada vez que se cae la red.
+        /// se piden el RUT y la clave, que también verifica la API: sin ella no se entra.
         /// </summary>
         public static bool Pedir()
         {
@@ -95,7 +95,7 @@ namespace Evvodex.Configurador
             if (!r.Ok)
             {
                 LogSeg("sin respuesta de la API: [" + r.Motivo + "]");
-                return true;   // que no se nieguen usuarios por un corte de red
+                return Dialogo();   // sin respuesta no se entra sin identificarse
             }
             bool piden = r.Json.IndexOf("\"pideSeguridad\":true") >= 0;
             LogSeg("pideSeguridad=" + piden + "  json=" + r.Json);
@@ -233,6 +233,7 @@ namespace Evvodex.Configurador
             f.AcceptButton = aceptar; f.CancelButton = salir;
             f.Shown += delegate { tu.Focus(); };
             f.ShowDialog();
+            f.Dispose();
             return ok;
         }
     }

@@ -141,8 +141,6 @@ namespace Evvodex.Configurador
             new string[] { "Caja", "GAVETAOPOS", "Usar gaveta de dinero OPOS", "bool", "0" },
             new string[] { "Caja", "SHOWGAVETAABIERTA", "Verificar si la gaveta está abierta", "bool", "0" },
             new string[] { "Caja", "AVISACAJARETIRO", "Avisar retiro de caja", "bool", "0" },
-            new string[] { "Caja", "ACTIVAINICIOCAJA", "Activar inicio de caja", "bool", "1" },
-            new string[] { "Caja", "ACTIVOTRANSBANK", "Tiene terminal Transbank", "bool", "0" },
             new string[] { "Caja", "IMPRIMEETIQUETAPROD", "Imprimir etiqueta en impresora de vales", "bool", "0" },
 
             // ---- Diseño ----
@@ -158,12 +156,7 @@ namespace Evvodex.Configurador
             // ---- Impresión (segunda tanda) ----
             new string[] { "Impresión", "FACELEC_80mmBolMIni", "Boleta en 80 mm", "bool", "0" },
             new string[] { "Impresión", "FACELEC_58mmBolMIni", "Boleta en 58 mm", "bool", "0" },
-            new string[] { "Impresión", "DOCELEC_IMPRIMEVUELTO", "Imprimir el vuelto en el documento", "bool", "1" },
-            new string[] { "Impresión", "DOCELEC_IMPRIMENOTAS", "Imprimir las notas del documento", "bool", "0" },
             new string[] { "Impresión", "DOCELEC_LOGOELECXCAJA", "Usar el logo de la caja en documentos electronicos", "bool", "0" },
-            new string[] { "Impresión", "IMPRIMEDOCTOSMASIVOS", "Impresion masiva de documentos", "bool", "0" },
-            new string[] { "Impresión", "abrirtec_fiscal", "Abrir gaveta en impresora fiscal", "bool", "0" },
-            new string[] { "Impresión", "abrirtec_electronico", "Abrir gaveta desde el documento electronico", "bool", "0" },
             new string[] { "Impresión", "POS_TIMBRE_MODO", "Timbre cuando el documento no trae uno", "lista", "auto" },
             new string[] { "Impresión", "GAVETA_OPEN_NOEFECTIVO", "Abrir gaveta con pago no efectivo", "bool", "0" },
             new string[] { "Impresión", "IMPRIMEETIQUETAPROD_FULL", "Etiqueta de producto a pagina completa", "bool", "0" },
