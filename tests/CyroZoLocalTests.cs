@@ -19,6 +19,7 @@ namespace Evvodex.Tests
     {
         [Fact] public void C6_BaseLocalSeInstalaTrasAutorizarYLaPestanaAbreElPosLocal() { Escena("C6"); }
         [Fact] public void C6_OtroServidorSeGuardaYDiceQueNoResponde() { Escena("C6OtroServidor"); }
+        [Fact] public void C6_EsteEquipoSeGuardaYLaPestanaVuelveAlPosLocal() { Escena("C6EsteEquipo"); }
         [Fact] public void C9_BuscadorDelPosPorTextoHuellaYBaseLocal() { Escena("C9"); }
         [Fact] public void C11_ConfiguracionDelModuloConElMapaDelCentral() { Escena("C11"); }
         [Fact] public void C11_ElFiltroDeLaBusquedaOcultaLoQueNoCalza() { Escena("C11Filtro"); }
@@ -54,6 +55,49 @@ namespace Evvodex.Tests
             Assert.Contains(nuevas, l => l.Contains("GET /app/actualizacion/instaladores/mariadb_64.msi"));
             Assert.Contains("404", error);
         }
+
+        // A download the user cancels while it runs (the first address sent to a server of the
+        // test's own, 3 MB slowly): its progress is reported, and it stops there, as cancelled.
+        [Fact]
+        public void DescargarAvisaElAvanceYSeCancela()
+        {
+            var libre = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((System.Net.IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            var servidor = new System.Net.HttpListener();
+            servidor.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
+            servidor.Start();
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                try
+                {
+                    System.Net.HttpListenerContext c = servidor.GetContext();
+                    c.Response.ContentLength64 = 3000000;
+                    for (int i = 0; i < 30; i++) { c.Response.OutputStream.Write(new byte[100000], 0, 100000); Thread.Sleep(100); }
+                    c.Response.Close();
+                }
+                catch { }
+            });
+            Desvio.A = "http://127.0.0.1:" + puerto + "/mariadb_64.msi";
+            System.Net.WebRequest.RegisterPrefix("https://descargas.example/", new Desvio());
+            try
+            {
+                int avances = 0;
+                string archivo, error;
+                Assert.False(EsclavaLocal.Descargar(out archivo, (hecho, total) => avances++, () => avances > 0, out error));
+                Assert.True(avances > 0);
+                Assert.Equal("Se cancelo la descarga", error);
+            }
+            finally { Desvio.A = null; servidor.Close(); }
+        }
+
+        // Requests for the installer's first address go to Desvio.A while a test sets it.
+        class Desvio : System.Net.IWebRequestCreate
+        {
+            public static string A;
+            public System.Net.WebRequest Create(Uri uri) { return System.Net.WebRequest.CreateDefault(A == null ? uri : new Uri(A)); }
+        }
     }
 
     public static partial class EscenaCyroZo
@@ -66,6 +110,7 @@ namespace Evvodex.Tests
         static void C6()
         {
             Instalacion(); BaseDePrueba(); SesionGuardada(7);
+            string anotados = ArgumentosDeMysql();
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EVVODEX\Conexion"))
                 foreach (string[] v in new[] { new[] { "Servidor", "servidor.example" }, new[] { "Puerto", "3306" }, new[] { "Base", BASE },
                     new[] { "Usuario", "root" }, new[] { "Clave", EsclavaLocal.CLAVE_ROOT_POR_DEFECTO } })
@@ -89,6 +134,7 @@ namespace Evvodex.Tests
             Assert.Equal("1", Sql("select valor from sys_predet where llave = 'ESSUCURSALDESCONECTADO'"));
             Assert.Contains("servidor.example", Sql("select valor from sys_predet where llave = 'ORIGEN_CENTRAL'"));
             Assert.True(EsclavaLocal.TieneConexion(7));
+            SinLaClave(anotados);
             ClicEn(d, "Cerrar");
             Esperar(() => Pagina().Contains("POS local, base " + BASE), "la pestana con el POS local");
         }
@@ -115,11 +161,36 @@ namespace Evvodex.Tests
             Assert.False(EsclavaLocal.TieneConexion(7));
         }
 
+        // C6, back to this machine: a company with its local base that had moved to another
+        // server saves "En este equipo", and its tab opens on the local POS again.
+        static void C6EsteEquipo()
+        {
+            Instalacion(); BaseDePrueba(); SesionGuardada(7);
+            EsclavaLocal.GuardarConexion(7, 3306, BASE, "root", EsclavaLocal.CLAVE_ROOT_POR_DEFECTO, EsclavaLocal.CLAVE_ROOT_POR_DEFECTO);
+            Terminal.EscribirTexto(7, "DbHost", "servidor.example");
+            Terminal.EscribirTexto(7, "EsclavaLocal", "0");
+            Abrir();
+            Esperar(() => Pagina().Contains("Almacen Norte"), "la empresa");
+            ClicEn(Menu(), "Instalar la base local de esta empresa");
+            DialogoBaseLocal d = Dialogo<DialogoBaseLocal>();
+            Hacer(() =>
+            {
+                ((RadioButton)Todos(d).First(c => c.Text == "En este equipo")).Checked = true;
+                Clic(Todos(d).First(c => c.Text == "Guardar"));
+            });
+            Esperar(() => Todos(d).Any(c => c.Visible && c.Text == "Guardado."), "el guardado");
+            Assert.Equal("127.0.0.1", Terminal.LeerTexto(7, "DbHost"));
+            Assert.True(EsclavaLocal.TieneConexion(7));
+            ClicEn(d, "Cerrar");
+            Esperar(() => Pagina().Contains("POS local, base " + BASE), "la pestana con el POS local");
+        }
+
         // C9 on the tab's local POS: text -> the client's code, a finger -> the seller's RUT
         // (/api/huellas/todas); without the POS, the finger from ent_huellas (cmd.exe + mysql.exe).
         static void C9()
         {
             BaseLocalAbierta();
+            string anotados = ArgumentosDeMysql();
             AccionLocal("Buscar en el POS", "cliente");
             Form b = Dialogo<Form>("Buscar cliente");
             Hacer(() => Todos(b).OfType<TextBox>().First().Text = "carla");
@@ -139,6 +210,7 @@ namespace Evvodex.Tests
             Thread.Sleep(500);
             Tocar("indice-ana-rojas");
             Esperar(() => elegido == 12345678, "la huella desde la base local", true);
+            SinLaClave(anotados);
         }
 
         // C11: the map comes from the central at start; a tag's value is read from and saved to
@@ -202,6 +274,7 @@ namespace Evvodex.Tests
         static void HuellaEnLaBaseLocal()
         {
             Instalacion(); BaseDePrueba();
+            string anotados = ArgumentosDeMysql();
             string token = SesionGuardada(7), error;
             EsclavaLocal.GuardarConexion(7, 3306, BASE, "root", EsclavaLocal.CLAVE_ROOT_POR_DEFECTO, EsclavaLocal.CLAVE_ROOT_POR_DEFECTO);
             Tocar("dedo de Carla " + Guid.NewGuid());
@@ -219,6 +292,31 @@ namespace Evvodex.Tests
             ClienteEmpresa carla = ClienteHuella.Buscar(token, 7, "cliente", "Carla Diaz", out error).Single();
             Assert.True(ClienteHuella.Enrolar(token, 7, carla, 3, plantilla.ToArray(), out error), error);
             Assert.Equal(Convert.ToBase64String(plantilla.ToArray()), Sql("select to_base64(huella) from ent_huellas where codent = 7 and rut = 15222333 and dedo = 3"));
+            SinLaClave(anotados);
+        }
+
+        // The scene's mysql.exe (the Windows path the code runs, below its folder, also first on PATH
+        // for cmd.exe) as one that notes its command line, which other processes can read, in a
+        // file, then runs the built one.
+        static string ArgumentosDeMysql()
+        {
+            string aqui = AppDomain.CurrentDomain.BaseDirectory, anotados = Path.Combine(aqui, "mysql-argumentos");
+            string ruta = "C:/Program Files/MariaDB 11.8/bin/mysql.exe", cliente = Path.Combine(aqui, "anota", "mysql.exe");
+            Shell("rm \"$1\" && mkdir -p \"$2\" \"$3\"", Path.Combine(aqui, "C:"), Path.GetDirectoryName(Path.Combine(aqui, ruta)), Path.GetDirectoryName(cliente));
+            File.WriteAllText(cliente, "#!/bin/sh\necho \"$*\" >> '" + anotados + "'\nexec '"
+                + Path.Combine(Path.GetDirectoryName(typeof(EscenaCyroZo).Assembly.Location), ruta) + "' \"$@\"\n");
+            Shell("chmod +x \"$1\" && ln -s \"$1\" \"$2\"", cliente, Path.Combine(aqui, ruta));
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(cliente) + ":" + Environment.GetEnvironmentVariable("PATH"));
+            File.WriteAllText(anotados, "");
+            return anotados;
+        }
+
+        // mysql.exe ran, and the root password was not on its command line.
+        static void SinLaClave(string anotados)
+        {
+            string lineas = File.ReadAllText(anotados);
+            Assert.NotEqual("", lineas);
+            Assert.DoesNotContain(EsclavaLocal.CLAVE_ROOT_POR_DEFECTO, lineas);
         }
 
         // ---- helpers of these scenes ----

@@ -591,7 +591,9 @@ namespace Evvodex.CyroZo
           psi.FileName = "cmd.exe";
           // -N drops the header row and -B prints one tab-separated line per row; the parsing
           // below relies on both.
-          psi.Arguments = "/c \"\"" + mysql + "\" --protocol=TCP -h 127.0.0.1 -P " + puerto + " -u root --password=" + EsclavaLocal.CLAVE_ROOT_POR_DEFECTO + " -D " + bd + " -N -B < \"" + archivo + "\"\"";
+          psi.Arguments = "/c \"\"" + mysql + "\" --protocol=TCP -h 127.0.0.1 -P " + puerto + " -u root -D " + bd + " -N -B < \"" + archivo + "\"\"";
+          // la clave va en el entorno de mysql y no en la linea de ordenes, que otros procesos pueden leer
+          psi.EnvironmentVariables["MYSQL_PWD"] = EsclavaLocal.CLAVE_ROOT_POR_DEFECTO;
           psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
           using (Process proc = Process.Start(psi))
           {

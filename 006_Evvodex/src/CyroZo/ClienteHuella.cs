@@ -243,23 +243,30 @@ namespace Evvodex.CyroZo
                     var pi = new System.Diagnostics.ProcessStartInfo();
                     pi.FileName = "cmd.exe";
                     pi.Arguments = "/c \"\"" + mysql + "\" --protocol=TCP -h 127.0.0.1 -P " + puerto
-                                 + " -u root --password=" + clave + " -D \"" + baseDatos.Replace("\"", "") + "\""
+                                 + " -u root -D \"" + baseDatos.Replace("\"", "") + "\""
                                  + " --default-character-set=utf8mb4 < \"" + archivo + "\"\"";
+                    // la clave va en el entorno de mysql y no en la linea de ordenes, que otros procesos pueden leer
+                    pi.EnvironmentVariables["MYSQL_PWD"] = clave;
                     pi.UseShellExecute = false;
                     pi.CreateNoWindow = true;
                     pi.RedirectStandardError = true;
                     pi.RedirectStandardOutput = true;
                     using (var p = System.Diagnostics.Process.Start(pi))
                     {
-                        string salida = p.StandardOutput.ReadToEnd();
-                        error = p.StandardError.ReadToEnd();
+                        // las salidas se leen sin bloquear, para que el tope de 60 segundos alcance a correr
+                        var tSalida = p.StandardOutput.ReadToEndAsync();
+                        var tError = p.StandardError.ReadToEndAsync();
                         if (!p.WaitForExit(60000))
                         {
                             try { p.Kill(); } catch { }
                             error = "mysql no respondio en 60 segundos";
                         }
-                        else if (p.ExitCode != 0 && error == "")
-                            error = "mysql termino con " + p.ExitCode + ": " + salida.Trim();
+                        else
+                        {
+                            error = tError.Result;
+                            if (p.ExitCode != 0 && error == "")
+                                error = "mysql termino con " + p.ExitCode + ": " + tSalida.Result.Trim();
+                        }
                     }
                 }
                 catch (Exception e) { error = e.Message; }

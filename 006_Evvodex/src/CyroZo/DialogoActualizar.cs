@@ -75,6 +75,8 @@ namespace Evvodex.CyroZo
             // Armar runs last because the title label reads _empresa and the file checks read
             // _node and _script, all set above.
             Armar();
+            // El ultimo proceso se suelta con la ventana.
+            Disposed += delegate { if (_proceso != null) _proceso.Dispose(); };
         }
 
         /// <summary>
@@ -336,6 +338,8 @@ namespace Evvodex.CyroZo
 
             try
             {
+                // El de la corrida anterior ya termino: se suelta antes de crear el nuevo.
+                if (_proceso != null) _proceso.Dispose();
                 _proceso = new Process();
                 _proceso.StartInfo = info;
                 // Without this, Exited is never raised and Terminado would not run.

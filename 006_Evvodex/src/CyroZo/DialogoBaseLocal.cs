@@ -4,7 +4,7 @@
  * company's local database here or save a server on another machine. The constructor builds the
  * controls, loads the company's stored settings through Terminal, and probes the engine; the two
  * radio buttons switch the form between local and remote mode. Installing runs the modal
- * DialogoInstalacion and reports the ResultadoEsclava it returns, while saving writes the remote
+ * DialogoInstalacion and reports the ResultadoEsclava it returns, while saving writes the chosen
  * connection settings. HuboCambio tells the caller whether anything changed.
  */
 using System;
@@ -60,7 +60,7 @@ namespace Evvodex.CyroZo
         Button _cerrar;
 
         /// <summary>
-        /// Set to true only after a successful install or a saved remote server, so the caller can
+        /// Set to true only after a successful install or a saved server, so the caller can
         /// read it once the dialog closes to know the settings changed.
         /// </summary>
         public bool HuboCambio = false;
@@ -361,10 +361,12 @@ namespace Evvodex.CyroZo
             {
                 try
                 {
-                    var sc = new System.ServiceProcess.ServiceController(candidato);
-                    estado = sc.Status.ToString();
-                    servicioEncontrado = candidato;
-                    break;
+                    using (var sc = new System.ServiceProcess.ServiceController(candidato))
+                    {
+                        estado = sc.Status.ToString();
+                        servicioEncontrado = candidato;
+                        break;
+                    }
                 }
                 catch { }
             }
@@ -503,7 +505,8 @@ namespace Evvodex.CyroZo
         /// Saves a remote server. In remote mode a blank host stops with a red message. A port that
         /// does not parse, or is zero or negative such as "-5", is saved as 3306. Then the four
         /// connection values and EsclavaLocal = "0" are written, and the engine status is probed
-        /// again against the new host.
+        /// again against the new host. In local mode the connection is set back to this machine,
+        /// with EsclavaLocal = "1" when the company already has its local base.
         /// </summary>
         void Guardar()
         {
@@ -538,9 +541,24 @@ namespace Evvodex.CyroZo
             }
             else
             {
+                // En este equipo: la conexion vuelve a 127.0.0.1, en el puerto del motor de este
+                // equipo (como al instalar; sin motor, 3306), con el usuario y la clave locales, y la
+                // base local vuelve a usarse si esta empresa ya tiene una.
+                int puerto = 0;
+                string como;
+                if (!EsclavaLocal.HayServidor(out puerto, out como)) puerto = 3306;
+                _puerto.Text = puerto.ToString();
+                Terminal.EscribirTexto(_empresa, "DbHost", "127.0.0.1");
+                Terminal.EscribirTexto(_empresa, "DbPuerto", puerto.ToString());
+                Terminal.EscribirTexto(_empresa, "DbUsuario", "root");
+                Terminal.EscribirTexto(_empresa, "DbClave", EsclavaLocal.CLAVE_ROOT_POR_DEFECTO);
+                Terminal.EscribirTexto(_empresa, "EsclavaLocal", Terminal.LeerTexto(_empresa, "DbBase") != "" ? "1" : "0");
+                HuboCambio = true;
+                Bitacora.Anotar("servidor: empresa=" + _empresa + " puerto=" + puerto + " (base en este equipo)");
                 _resultado.Text = "Guardado.";
                 _resultado.ForeColor = System.Drawing.Color.FromArgb(60,130,80);
                 _resultado.Visible = true;
+                RevisarMotor();
             }
         }
     }

@@ -150,6 +150,8 @@ namespace Evvodex.CyroZo
                     _completo.Visible = true;
             };
             avisoLargo.Start();
+            // El reloj se detiene y se suelta con la ventana.
+            Disposed += delegate { avisoLargo.Dispose(); };
 
             Shown += delegate { Arrancar(); };
         }

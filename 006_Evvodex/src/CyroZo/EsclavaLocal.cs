@@ -192,12 +192,14 @@ namespace Evvodex.CyroZo
                     try
                     {
                         // A WebException here, including the timeout raised by DescargarConTope,
-                        // sends control to the backup source; a WebException from the backup
-                        // instead reaches the outer catch.
+                        // sends control to the backup source, except a user cancel; a WebException
+                        // from the backup instead reaches the outer catch.
                         DescargarConTope(wc, UrlMSI(), destino, 300000); // 5 minutos
                     }
-                    catch (WebException)
+                    catch (WebException we)
                     {
+                        // Una cancelacion del usuario no sigue con el respaldo: llega al catch de afuera.
+                        if (we.Status == WebExceptionStatus.RequestCanceled) throw;
                         // Progress counters are reset so the backup download reports from zero
                         // instead of continuing the first attempt's numbers.
                         total = 0; recibido = 0;
@@ -229,13 +231,14 @@ namespace Evvodex.CyroZo
             catch (Exception e) { error = "No se pudo bajar el instalador: " + e.Message; return false; }
         }
 
-        // WebClient.DownloadFile en su propia tarea con tope: si falla o no termina a tiempo se lanza WebException.
+        // WebClient.DownloadFileTaskAsync en su propia tarea con tope: si falla o no termina a tiempo se lanza WebException.
         private static void DescargarConTope(WebClient wc, string url, string destino, int milisegundos)
         {
-            // DownloadFile runs on a pool task so the caller can wait with a deadline; Task.Wait
+            // DownloadFileTaskAsync, which raises the progress events and stops on CancelAsync, is
+            // started from a pool task, so those events never wait on the caller's thread; Task.Wait
             // returns false when the limit passes first, and throws AggregateException when the
             // download fails: its cause goes on as a WebException, which Descargar catches.
-            Task tarea = Task.Factory.StartNew(() => wc.DownloadFile(new Uri(url), destino));
+            Task tarea = Task.Factory.StartNew(() => wc.DownloadFileTaskAsync(new Uri(url), destino)).Unwrap();
             bool termino;
             try { termino = tarea.Wait(milisegundos); }
             catch (AggregateException ae)
@@ -304,12 +307,13 @@ namespace Evvodex.CyroZo
             catch (Exception e) { error = "No se pudo instalar: " + e.Message; return false; }
         }
 
-        // Arranca el servicio de MariaDB que el msi dejo instalado (MariaDB64 es el nombre del servicio que pone el msi)
+        // Arranca el servicio de MariaDB que el msi dejo instalado (MariaDB64 es el nombre del servicio que pone el msi),
+        // o el de un motor que ya estaba instalado pero parado
         public static void ArrancarServicio()
         {
-            // All four names are tried, not only the first; sc start on a missing or already
+            // All five names are tried, not only the first; sc start on a missing or already
             // running service just fails and is ignored, so the order only matters for timing.
-            string[] nombres = new string[] { "MariaDB64", "MariaDBTECSF", "MariaDB", "MySQL" };
+            string[] nombres = new string[] { "MariaDB64", "MariaDBTECSF", "MariaDB", "MySQL", "MySQL80" };
             foreach (string n in nombres)
             {
                 try
@@ -319,7 +323,7 @@ namespace Evvodex.CyroZo
                         FileName = "sc.exe", Arguments = "start " + n,
                         UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true
                     });
-                    // Each start waits at most 20 seconds, so the loop can take up to about 80
+                    // Each start waits at most 20 seconds, so the loop can take up to about 100
                     // seconds before returning; the result is never checked here, and Preparar
                     // relies on EsperarServidor instead.
                     p.WaitForExit(20000);
@@ -433,10 +437,12 @@ namespace Evvodex.CyroZo
                     RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
                 };
                 // Every value from outside goes through Argumento so spaces, quotes or backslashes
-                // in the host, user, password or SQL reach mysql.exe as single arguments.
+                // in the host, user or SQL reach mysql.exe as single arguments; the password goes in
+                // MYSQL_PWD, off the command line, where other processes could read it.
                 string db = string.IsNullOrEmpty(baseDatos) ? "" : " -D " + Argumento(baseDatos);
                 psi.Arguments = "--protocol=TCP -h " + Argumento(host) + " -P " + puerto + db + " -u " + Argumento(usuario)
-                    + " " + Argumento("--password=" + (clave ?? "")) + " --default-character-set=utf8mb4 -N -B -e " + Argumento(sentencia);
+                    + " --default-character-set=utf8mb4 -N -B -e " + Argumento(sentencia);
+                psi.EnvironmentVariables["MYSQL_PWD"] = clave ?? "";
                 Process p = Process.Start(psi);
                 // Closing stdin immediately makes sure mysql never waits for typed input; the
                 // statement comes only from -e.
@@ -975,6 +981,9 @@ namespace Evvodex.CyroZo
                 r.Motor = como;
                 r.Puerto = puerto;
                 paso("Hay un motor: " + como, -1);
+                // Un motor instalado pero parado (hallado por su binario o su servicio) se arranca
+                // antes de consultarlo, como tras instalarlo.
+                if (!PuertoAbierto(puerto)) { ArrancarServicio(); EsperarServidor(puerto, 90); }
                 int version = VersionMayorDelMotor(puerto);
                 // An unknown version (0) is left alone; only a version below 11 triggers the
                 // upgrade script.
