@@ -23,6 +23,10 @@ namespace Evvodex.Tests
         [Fact] public void C9_BuscadorDelPosPorTextoHuellaYBaseLocal() { Escena("C9"); }
         [Fact] public void C11_ConfiguracionDelModuloConElMapaDelCentral() { Escena("C11"); }
         [Fact] public void C11_ElFiltroDeLaBusquedaOcultaLoQueNoCalza() { Escena("C11Filtro"); }
+        [Fact] public void C11_SinLeerLosValoresGuardarNoPisaLaTabla() { Escena("C11SinLeer"); }
+        [Fact] public void C11_UnDocumentoSinImpresoraConservaSusColumnas() { Escena("C11SinImpresora"); }
+        [Fact] public void C11_MasCopiasDeLasQueOfreceElPanelAbrenLaVentana() { Escena("C11Copias"); }
+        [Fact] public void C11_UnDocumentoQueNoSeGrabaNoSeDaPorGuardado() { Escena("C11PieLargo"); }
         [Fact] public void C12_ActualizarLaBaseLocal() { Escena("C12"); }
         [Fact] public void C12_TrasUnArranqueFallidoLasCasillasVuelven() { Escena("C12NoArranca"); }
         [Fact] public void C13_LaHuellaEnroladaQuedaEnLaBaseLocal() { Escena("HuellaEnLaBaseLocal"); }
@@ -239,6 +243,51 @@ namespace Evvodex.Tests
             Assert.False(En(() => campos["CUADRATURA_CIEGA"].Visible));
         }
 
+        // The base does not answer while the window opens, so the fields show their defaults:
+        // Guardar, with the base back, does not write those over the stored values.
+        static void C11SinLeer()
+        {
+            DialogoConfiguracion d = AbrirConfiguracion(() => EsclavaLocal.GuardarConexion(7, 3399, BASE, "root", EsclavaLocal.CLAVE_ROOT_POR_DEFECTO, EsclavaLocal.CLAVE_ROOT_POR_DEFECTO));
+            EsclavaLocal.GuardarConexion(7, 3306, BASE, "root", EsclavaLocal.CLAVE_ROOT_POR_DEFECTO, EsclavaLocal.CLAVE_ROOT_POR_DEFECTO);
+            Assert.Equal("", En(() => Campo<Dictionary<string, Control>>(d, "_controles")["CUADRATURA_CORREO"].Text));
+            Assert.StartsWith("No se pudo guardar", Guardar(d));
+            Assert.Equal("cierre@almacen.example", Sql("select valor from ent_esttrabajo_tags where codigo = 1 and tipo = 'CUADRATURA_CORREO'"));
+        }
+
+        // A document row with no printer (as the panel saves one when none is chosen) keeps its
+        // columns and goes back as it was; a payment method with no name yet is listed too.
+        static void C11SinImpresora()
+        {
+            DialogoConfiguracion d = AbrirConfiguracion(() => Sql("insert into pos_impresion (codterminal, documento, nombre, impresora, copias, mostrar_logo) values (1, 901, '901', '', 2, 1)"));
+            Assert.StartsWith("Guardado", Guardar(d));
+            Assert.Equal("[] 2 1", Sql("select concat('[', impresora, '] ', copias, ' ', mostrar_logo) from pos_impresion where codterminal = 1 and documento = 901"));
+            Assert.Contains("Pago 5", En(() => Todos(d).OfType<ListBox>().SelectMany(l => l.Items.Cast<object>()).Select(o => o.ToString()).ToArray()));
+        }
+
+        // A document stored with 12 copies (the panel offers up to 9) opens the window.
+        static void C11Copias()
+        {
+            DialogoConfiguracion d = AbrirConfiguracion(() => Sql("insert into pos_impresion (codterminal, documento, nombre, impresora, copias) values (1, 901, '901', 'POS-80', 12)"));
+            Assert.Equal(9m, En(() => Todos(d).OfType<NumericUpDown>().First(n => n.Maximum == 9).Value));
+        }
+
+        // A footer longer than its column (255) cannot be written: Guardar says so.
+        static void C11PieLargo()
+        {
+            DialogoConfiguracion d = AbrirConfiguracion();
+            Hacer(() => Todos(d).OfType<TextBox>().First(t => t.Parent.Controls.Cast<Control>().Any(c => c.Text == "Texto al pie:")).Text = new string('x', 300));
+            Assert.Contains("Data too long for column 'pie'", Guardar(d));
+        }
+
+        // Guardar pressed; the footer's line once it answers.
+        static string Guardar(DialogoConfiguracion d)
+        {
+            Label estado = Campo<Label>(d, "_estado");
+            Hacer(() => Clic(Todos(d).First(c => c.Text == "Guardar")));
+            Esperar(() => !estado.Text.Contains(" opciones en "), "lo que dice Guardar");
+            return En(() => estado.Text);
+        }
+
         // C12: prices need an authorisation (cancelled: unticked); catalogues and images run
         // src/actualizacion-completa.js, and the dialog closes with OK and marks the base loaded.
         static void C12()
@@ -332,12 +381,14 @@ namespace Evvodex.Tests
             Esperar(() => Pagina().Contains("POS local, base " + BASE), "el POS local");
         }
 
-        static DialogoConfiguracion AbrirConfiguracion()
+        // antes: what the scene sets up just before the window opens.
+        static DialogoConfiguracion AbrirConfiguracion(Action antes = null)
         {
             BaseLocalAbierta();
             Sql("insert into ent_esttrabajo_tags (codigo, tipo, valor) values (1, 'CUADRATURA_CORREO', 'cierre@almacen.example')");
             Terminal.GuardarRegistro(7, 1, "Caja 1", "Casa matriz", 1);
             Esperar(() => File.Exists(ConfiguracionModulos.Ruta()), "el mapa del central", true);
+            if (antes != null) antes();
             AccionLocal("Configuracion del modulo");
             return Dialogo<DialogoConfiguracion>();
         }

@@ -264,10 +264,11 @@ namespace Evvodex.CyroZo
                     // "false". Any other string throws, which aborts the whole read.
                     if (d.TryGetValue("critica", out cr) && cr != null) op.Critica = Convert.ToBoolean(cr);
                     object os;
-                    if (d.TryGetValue("opciones", out os) && os != null)
+                    // Choices that are not a list (an empty string, an object) are ignored; the
+                    // option itself stays.
+                    if (d.TryGetValue("opciones", out os) && os is System.Collections.IList)
                     {
-                        var lo = os as System.Collections.IList;
-                        if (lo == null) continue;
+                        var lo = (System.Collections.IList)os;
                         foreach (object oo in lo)
                         {
                             var d2 = oo as Dictionary<string, object>;

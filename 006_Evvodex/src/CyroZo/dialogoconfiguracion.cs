@@ -51,6 +51,9 @@ namespace Evvodex.CyroZo
         // lo que habia en la tabla al abrir.
         private readonly Dictionary<string, string> _valores =
             new Dictionary<string, string>();
+        // Por que no se pudo leer la tabla al abrir ("" si se leyo): sin esos valores los campos
+        // muestran los por defecto, y Guardar no los escribe encima de lo que hay.
+        private string _errorLectura = "";
 
         // controles de cada grupo, para mostrar uno solo a la vez.
         private readonly Dictionary<string, List<Control>> _porGrupo =
@@ -491,7 +494,7 @@ namespace Evvodex.CyroZo
                 // first, then its value.
                 string sql = "select tipo, valor from ent_esttrabajo_tags "
                            + "where codigo = " + _terminal;
-                string salida = EsclavaLocal.Consultar(_empresa, sql);
+                string salida = EsclavaLocal.Consultar(_empresa, sql, out _errorLectura);
                 foreach (string fila in salida.Split('\n'))
                 {
                     string linea = fila.Trim();
@@ -515,6 +518,12 @@ namespace Evvodex.CyroZo
             // single call.
             List<string> sentencias = new List<string>();
             int cambiados = 0;
+            if (_errorLectura != "")
+            {
+                _estado.ForeColor = Paleta.Rojo;
+                _estado.Text = "No se pudo guardar: no se leyeron los valores actuales (" + _errorLectura + ")";
+                return;
+            }
             try
             {
                 foreach (OpcionConfig o in _opciones)
@@ -552,9 +561,10 @@ namespace Evvodex.CyroZo
                     }
                 }
 
-                // Cada grupo especial guarda en la tabla que le toca.
-                try { if (_guardarDocumentos != null) _guardarDocumentos(); } catch { }
-                try { if (_guardarPagos != null) _guardarPagos(); } catch { }
+                // Cada grupo especial guarda en la tabla que le toca; si no puede, el error
+                // sale en rojo por el catch de abajo.
+                if (_guardarDocumentos != null) _guardarDocumentos();
+                if (_guardarPagos != null) _guardarPagos();
                 // The count logged and shown covers only the tag rows; document and payment rows
                 // written by the callbacks are not included.
                 Bitacora.Anotar("configuracion: " + cambiados + " opciones de " + Modulo.Actual.Nombre);
@@ -607,7 +617,7 @@ namespace Evvodex.CyroZo
                 string salida = EsclavaLocal.Consultar(_empresa, sql);
                 foreach (string fila in salida.Split('\n'))
                 {
-                    string linea = fila.Trim();
+                    string linea = fila.TrimEnd('\r');   // un nombre vacio deja un tabulador al final
                     if (linea == "") continue;
                     string[] c = linea.Split('\t');
                     if (c.Length < 2) continue;
@@ -641,9 +651,8 @@ namespace Evvodex.CyroZo
                         if (!string.IsNullOrEmpty(n)) nombres.Add(n);
                     }
                     catch { }
-                    imp.Dispose();
-                }
-                busca.Dispose();
+                        imp.Dispose();
+                    }
             }
             catch { }
             // Sorted without regard to case, so the order stays the same across machines that
@@ -768,8 +777,8 @@ namespace Evvodex.CyroZo
             List<ParOpcion> docs = new List<ParOpcion>();
             try
             {
-                int modulo = 200000;
-                int.TryParse(Modulo.Actual.Clave, out modulo);
+                int modulo;
+                if (!int.TryParse(Modulo.Actual.Clave, out modulo)) modulo = 200000;
                 // Only documents active for this module are listed, in code order; the code is
                 // what gets saved and the name is what appears in the list.
                 string sql = "select codigo, nombre from sys_formularios where codmodulo = "
@@ -777,7 +786,7 @@ namespace Evvodex.CyroZo
                 string salida = EsclavaLocal.Consultar(_empresa, sql);
                 foreach (string fila in salida.Split('\n'))
                 {
-                    string linea = fila.Trim();
+                    string linea = fila.TrimEnd('\r');   // un nombre vacio deja un tabulador al final
                     if (linea == "") continue;
                     string[] c = linea.Split('\t');
                     if (c.Length < 2) continue;
@@ -799,7 +808,8 @@ namespace Evvodex.CyroZo
                 string sql = "select impresora, copias, mostrar_logo, mostrar_timbre, "
                            + "abrir_gaveta, pie from pos_impresion where codterminal = "
                            + _terminal + " and documento = " + Comillas(documento) + " limit 1";
-                string salida = EsclavaLocal.Consultar(_empresa, sql).Trim();
+                // Solo se quita el fin de linea: un tabulador al comienzo es una impresora vacia.
+                string salida = EsclavaLocal.Consultar(_empresa, sql).TrimEnd('\r', '\n');
                 // With no row, or on failure, an empty array is returned and the panel falls back
                 // to its defaults.
                 if (salida == "") return new string[0];
@@ -814,11 +824,12 @@ namespace Evvodex.CyroZo
                                      int copias, bool logo, bool timbre, bool gaveta,
                                      string pie)
         {
+            string error = "";
             try
             {
                 // A count of "0" leads to an insert; any other answer leads to an update of the
-                // existing row. The insert also fills nombre with the document code. Failures are
-                // caught and not reported.
+                // existing row. The insert also fills nombre with the document code. A write that
+                // answers an error is thrown after the catch, and Guardar shows it.
                 string fnd = EsclavaLocal.Consultar(_empresa,
                     "select count(*) from pos_impresion where codterminal = " + _terminal
                   + " and documento = " + Comillas(documento)).Trim();
@@ -837,23 +848,27 @@ namespace Evvodex.CyroZo
                         + ", abrir_gaveta = " + (gaveta ? 1 : 0)
                         + ", pie = " + Comillas(pie)
                         + " where codterminal = " + _terminal + " and documento = " + Comillas(documento);
-                EsclavaLocal.Ejecutar(_empresa, sql);
+                error = EsclavaLocal.Ejecutar(_empresa, sql);
             }
             catch { }
+            if (error != "") throw new Exception(error);
         }
 
         private void GrabarTag(string clave, string valor)
         {
+            string error = "";
             try
             {
-                // The same upsert as in Guardar, sent as a single statement on each call.
-                EsclavaLocal.Ejecutar(_empresa,
+                // The same upsert as in Guardar, sent as a single statement on each call; an error
+                // it answers is thrown after the catch, and Guardar shows it.
+                error = EsclavaLocal.Ejecutar(_empresa,
                     "insert into ent_esttrabajo_tags (codigo, fecha, tipo, valor, valorlong) "
                   + "values (" + _terminal + ", " + System.DateTime.Now.ToString("yyyyMMdd") + ", "
                   + Comillas(clave) + ", " + Comillas(valor) + ", '') "
                   + "on duplicate key update valor = values(valor)");
             }
             catch { }
+            if (error != "") throw new Exception(error);
         }
 
         // Las formas de pago activas de doctos_tipospagos.
@@ -869,7 +884,7 @@ namespace Evvodex.CyroZo
                 string salida = EsclavaLocal.Consultar(_empresa, sql);
                 foreach (string fila in salida.Split('\n'))
                 {
-                    string linea = fila.Trim();
+                    string linea = fila.TrimEnd('\r');   // un nombre vacio deja un tabulador al final
                     if (linea == "") continue;
                     string[] c = linea.Split('\t');
                     if (c.Length < 2) continue;
@@ -1011,8 +1026,9 @@ namespace Evvodex.CyroZo
                 if (imp != "" && !Contiene(impresora, imp))
                     impresora.Items.Add(new ItemCombo(imp, imp + "  (no esta en este equipo)"));
                 Elegir(impresora, imp);
-                // A stored copy count that cannot be parsed, or is zero or less, shows as 1.
-                int c; copias.Value = (fila.Length > 1 && int.TryParse(fila[1], out c) && c > 0) ? c : 1;
+                // A stored copy count that cannot be parsed, or is zero or less, shows as 1; one
+                // above 9 shows as 9.
+                int c; copias.Value = (fila.Length > 1 && int.TryParse(fila[1], out c) && c > 0) ? Math.Min(c, (int)copias.Maximum) : 1;
                 conLogo.Checked   = fila.Length > 2 && fila[2] == "1";
                 conTimbre.Checked = fila.Length > 3 && fila[3] == "1";
                 abrirGav.Checked  = fila.Length > 4 && fila[4] == "1";
