@@ -35,6 +35,7 @@ namespace Evvodex.Tests
         [Fact] public void C3_EntraConLaHuellaYElPaseGuardado() { Escena("C3"); }
         [Fact] public void C4_PestanasDeEmpresas() { Escena("C4"); }
         [Fact] public void C5_MenuDelAvatar() { Escena("C5"); }
+        [Fact] public void C5_MenuConMuchasEmpresasCabeEnLaPantalla() { Escena("MenuConMuchasEmpresas"); }
         [Fact] public void CambiarTerminalConSesionVencidaMuestraElMotivo() { Escena("SesionVencida"); }
 
         // A local POS gets a free port between 3301 and 3399, never one already handed out.
@@ -216,6 +217,22 @@ namespace Evvodex.Tests
             string error;
             Terminal.Listar(token, 7, out error);
             Assert.Equal("La sesion no es valida", error);
+        }
+
+        // C5 with more companies than the screen holds: the list scrolls, and the menu with its three
+        // action rows (sign-out last) is no taller than the working area.
+        static void MenuConMuchasEmpresas()
+        {
+            string nombre, token; List<Empresa> empresas; int rut;
+            Assert.Equal("", ClienteLogin.Entrar(ANA, CLAVE_ANA, out nombre, out token, out empresas, out rut));
+            for (int i = 1; i <= 40; i++) empresas.Add(new Empresa { Id = 1000 + i, Nombre = "Empresa " + i });
+            Assert.True(Sesion.Guardar(token, ANA, nombre, rut, empresas));
+            Sesion.GuardarUltima(7);
+            Abrir();
+            Esperar(() => Pagina().Contains("Almacen Norte"), "la empresa");
+            MenuAvatar m = Menu();
+            int alto = En(() => m.Height), pantalla = En(() => Screen.FromControl(m).WorkingArea.Height);
+            Assert.True(alto <= pantalla, "menu de " + alto + " px en " + pantalla);
         }
 
         // A session the server no longer accepts: changing the terminal shows the server's reason

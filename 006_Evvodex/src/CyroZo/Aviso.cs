@@ -87,7 +87,9 @@ namespace Evvodex.CyroZo
             Font = new Font("Segoe UI", 9F);
 
             // Medir el mensaje para que la ventana crezca sola con él (hasta lo visible).
-            Size texto = System.Windows.Forms.TextRenderer.MeasureText(_mensaje, new Font("Segoe UI", 10F), new Size(ancho - 120, 0), TextFormatFlags.WordBreak);
+            Size texto;
+            using (Font medida = new Font("Segoe UI", 10F))
+                texto = System.Windows.Forms.TextRenderer.MeasureText(_mensaje, medida, new Size(ancho - 120, 0), TextFormatFlags.WordBreak);
             // The height is 168 plus the wrapped text height, but never less than 190. For
             // example, text 40 px tall gives 208, and text 10 px tall gives 178, which is raised
             // to 190.

@@ -342,8 +342,10 @@ namespace Evvodex.CyroZo
                 if (a < 0) return "";
                 int b = json.IndexOf(':', a);
                 if (b < 0) return "";
-                int ini = json.IndexOf('"', b + 1);
-                if (ini < 0) return "";
+                // Solo un valor entre comillas es texto: un numero, null o true/false da ""
+                int ini = b + 1;
+                while (ini < json.Length && char.IsWhiteSpace(json[ini])) ini++;
+                if (ini >= json.Length || json[ini] != '"') return "";
                 int fin = json.IndexOf('"', ini + 1);
                 if (fin < 0) return "";
                 return json.Substring(ini + 1, fin - ini - 1);

@@ -101,7 +101,7 @@ namespace Evvodex.CyroZo {
               Log("POS local NO arranco: " + fallo + "  -> se usa el VPS");
               destino = "https://caja.example/posweb/e/" + Empresa.Id + sufijo;
             } else {
-              bool listo = EsperarPuertoLocal(puerto, 20);
+              bool listo = await System.Threading.Tasks.Task.Run(() => EsperarPuertoLocal(puerto, 20));
               Log("POS local: puerto " + puerto + (listo ? " listo" : " NO respondio"));
               if (!listo) {
                 destino = "https://caja.example/posweb/e/" + Empresa.Id + sufijo;
@@ -368,8 +368,10 @@ namespace Evvodex.CyroZo {
         if (i < 0) return "";
         int c = json.IndexOf(':', i);
         if (c < 0) return "";
-        int a1 = json.IndexOf('"', c + 1);
-        if (a1 < 0) return "";
+        // Solo un valor entre comillas es texto: un numero, null o true/false da ""
+        int a1 = c + 1;
+        while (a1 < json.Length && char.IsWhiteSpace(json[a1])) a1++;
+        if (a1 >= json.Length || json[a1] != '"') return "";
         int a2 = json.IndexOf('"', a1 + 1);
         if (a2 < 0) return "";
         return json.Substring(a1 + 1, a2 - a1 - 1);

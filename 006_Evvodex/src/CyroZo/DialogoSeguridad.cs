@@ -619,6 +619,7 @@ namespace Evvodex.CyroZo {
             }
             _btnOk.Enabled = true;
             _btnOk.Text    = "Autorizar";
+            if (hilo.IsAlive) { _lblError.Text = "El servidor no respondio."; return; }
             if (!ok) {
                 _lblError.Text = error != "" ? error : "La tarjeta o el PIN no son correctos.";
                 _txtClave.Text = "";

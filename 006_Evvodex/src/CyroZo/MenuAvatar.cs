@@ -101,8 +101,8 @@ namespace Evvodex.CyroZo
             cuenta.Controls.Add(avatar);
 
             Label nombreLbl = new Label();
-            // An empty name shows the placeholder text instead.
-            nombreLbl.Text = nombre != "" ? nombre : "Sin sesion";
+            // An empty or null name shows the placeholder text instead.
+            nombreLbl.Text = !string.IsNullOrEmpty(nombre) ? nombre : "Sin sesion";
             nombreLbl.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
             nombreLbl.ForeColor = Paleta.Texto;
             nombreLbl.AutoSize = false;
@@ -161,12 +161,12 @@ namespace Evvodex.CyroZo
             // screen.
             Screen monitor = Screen.FromPoint(Cursor.Position);
             int altoMonitor = monitor.WorkingArea.Height;
-            // Reserves 189 pixels: header 62, caption 26, separator 1, one ALTO_ITEM row, 8 of
-            // padding and a 60px margin; a 1040px working area leaves 851.
-            int altoLibre = altoMonitor - 62 - 26 - 1 - ALTO_ITEM - 8 - 60;
+            // Reserves 253 pixels: header 62, caption 26, separator 1, the three ALTO_ITEM action
+            // rows, 8 of padding and a 60px margin; a 1040px working area leaves 787.
+            int altoLibre = altoMonitor - 62 - 26 - 1 - ALTO_ITEM * 3 - 8 - 60;
             // Free space is floored at 120, then capped by what the companies need (32 each plus
-            // 2): with 851 free, 10 companies take 322 with no scrollbar, 40 would need 1282 and
-            // are cut to 851 with AutoScroll, and no companies gives just 2.
+            // 2): with 787 free, 10 companies take 322 with no scrollbar, 40 would need 1282 and
+            // are cut to 787 with AutoScroll, and no companies gives just 2.
             int altoLista = Math.Min(Math.Max(120, altoLibre), cuantosEmp * 32 + 2);
             lista.Size = new Size(ANCHO, altoLista);
 

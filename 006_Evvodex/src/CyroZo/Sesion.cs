@@ -66,6 +66,9 @@ namespace Evvodex.CyroZo
                     // reads them back into Id, Base, Nombre, Rsocial and Rut.
                     sb.AppendLine("empresa=" + e.Id + "|" + e.Base + "|" + e.Nombre + "|" + e.Rsocial + "|" + e.Rut);
                 }
+                // The Hidden attribute of an earlier save is cleared first: Windows refuses to
+                // overwrite a hidden file.
+                try { FileInfo previo = new FileInfo(Ruta()); if (previo.Exists) previo.Attributes = FileAttributes.Normal; } catch { }
                 // UTF-8 without a byte-order mark, so the first line begins directly with the key.
                 File.WriteAllText(Ruta(), sb.ToString(), new UTF8Encoding(false));
                 // Archivo oculto: sirve para la entrada sin clic, no hay por qué mostrarlo en el explorador.
