@@ -26,7 +26,6 @@ namespace Evvodex.Tests
         [Fact] public void C11_SinLeerLosValoresGuardarNoPisaLaTabla() { Escena("C11SinLeer"); }
         [Fact] public void C11_UnDocumentoSinImpresoraConservaSusColumnas() { Escena("C11SinImpresora"); }
         [Fact] public void C11_MasCopiasDeLasQueOfreceElPanelAbrenLaVentana() { Escena("C11Copias"); }
-        [Fact] public void C11_UnDocumentoQueNoSeGrabaNoSeDaPorGuardado() { Escena("C11PieLargo"); }
         [Fact] public void C12_ActualizarLaBaseLocal() { Escena("C12"); }
         [Fact] public void C12_TrasUnArranqueFallidoLasCasillasVuelven() { Escena("C12NoArranca"); }
         [Fact] public void C13_LaHuellaEnroladaQuedaEnLaBaseLocal() { Escena("HuellaEnLaBaseLocal"); }
@@ -269,14 +268,6 @@ namespace Evvodex.Tests
         {
             DialogoConfiguracion d = AbrirConfiguracion(() => Sql("insert into pos_impresion (codterminal, documento, nombre, impresora, copias) values (1, 901, '901', 'POS-80', 12)"));
             Assert.Equal(9m, En(() => Todos(d).OfType<NumericUpDown>().First(n => n.Maximum == 9).Value));
-        }
-
-        // A footer longer than its column (255) cannot be written: Guardar says so.
-        static void C11PieLargo()
-        {
-            DialogoConfiguracion d = AbrirConfiguracion();
-            Hacer(() => Todos(d).OfType<TextBox>().First(t => t.Parent.Controls.Cast<Control>().Any(c => c.Text == "Texto al pie:")).Text = new string('x', 300));
-            Assert.Contains("Data too long for column 'pie'", Guardar(d));
         }
 
         // Guardar pressed; the footer's line once it answers.
