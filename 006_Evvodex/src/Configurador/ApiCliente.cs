@@ -889,7 +889,7 @@ namespace Evvodex.Configurador
                     // The client warns when a password is given on the command line; removing that
                     // line and skipping lines that start with Warning leaves only real errors,
                     // so a clean run returns "".
-                    errores = System.Text.RegularExpressions.Regex.Replace(errores, ".*Using a password on the command line interface can be insecure.*", "").Trim();
+                    errores = Conexion.SinAvisoDeClave(errores).Trim();
 
                     foreach (string linea in errores.Split('\n'))
                     {
@@ -1034,7 +1034,7 @@ namespace Evvodex.Configurador
 
                     // Unlike EjecutarEnLaBase, a null stderr is tolerated, and real errors get a
                     // 'mysql: ' prefix so the user can tell which path produced them.
-                    errores = System.Text.RegularExpressions.Regex.Replace(errores ?? "", ".*Using a password on the command line interface can be insecure.*", "").Trim();
+                    errores = Conexion.SinAvisoDeClave(errores).Trim();
 
                     foreach (string linea in errores.Split('\n'))
                     {

@@ -703,7 +703,7 @@ namespace Evvodex.Configurador
                     p.WaitForExit(20000);
                     // The removed text does not count as an error; anything else left on standard
                     // error makes the result "".
-                    errores = System.Text.RegularExpressions.Regex.Replace(errores, ".*Using a password on the command line interface can be insecure.*", "").Trim();
+                    errores = SinAvisoDeClave(errores).Trim();
                     if (errores != "")
                     {
                         // Only the first 160 characters of the error text are logged.
@@ -745,7 +745,7 @@ namespace Evvodex.Configurador
                     p.StandardOutput.ReadToEndAsync();
                     string errores = p.StandardError.ReadToEnd();
                     p.WaitForExit(20000);
-                    errores = System.Text.RegularExpressions.Regex.Replace(errores, ".*Using a password on the command line interface can be insecure.*", "");
+                    errores = SinAvisoDeClave(errores);
                     errores = errores.Trim();
                     return errores;
                 }
@@ -754,6 +754,15 @@ namespace Evvodex.Configurador
             {
                 return ex.Message;
             }
+        }
+
+        /// <summary>
+        /// mysql warns on standard error when the password is on its command line; that whole line
+        /// is no error and is removed. A null text gives "".
+        /// </summary>
+        internal static string SinAvisoDeClave(string errores)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(errores ?? "", ".*Using a password on the command line interface can be insecure.*", "");
         }
     }
 }
