@@ -641,9 +641,10 @@ namespace Evvodex.CyroZo
             List<string> nombres = new List<string>();
             try
             {
-                ManagementObjectSearcher busca =
-                    new ManagementObjectSearcher("SELECT Name FROM Win32_Printer");
-                foreach (ManagementObject imp in busca.Get())
+                using (ManagementObjectSearcher busca =
+                    new ManagementObjectSearcher("SELECT Name FROM Win32_Printer"))
+                using (ManagementObjectCollection lista = busca.Get())
+                foreach (ManagementObject imp in lista)
                 {
                     try
                     {
