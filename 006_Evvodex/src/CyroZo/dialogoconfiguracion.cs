@@ -652,8 +652,8 @@ namespace Evvodex.CyroZo
                         if (!string.IsNullOrEmpty(n)) nombres.Add(n);
                     }
                     catch { }
-                        imp.Dispose();
-                    }
+                    imp.Dispose();
+                }
             }
             catch { }
             // Sorted without regard to case, so the order stays the same across machines that
