@@ -14,7 +14,7 @@ namespace Evvodex.Tests
         [Fact]
         public void DesinstalarListaPreguntaYLimpia()
         {
-            string exe = Programas.Exe("001_EvvodexServicios", "Desinstalar.exe");
+            string exe = Programas.Exe("Desinstalar", "Desinstalar.exe");
             string aqui = Programas.CarpetaTemporal();
             string bin = Path.Combine(aqui, @"C:\Program Files (x86)\AlriRa\Bin");
             Directory.CreateDirectory(bin);
