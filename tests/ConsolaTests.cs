@@ -55,7 +55,7 @@ namespace Evvodex.Tests
         [Fact]
         public void DpapiProtegeYDevuelve()
         {
-            string exe = Programas.Exe("003_part", "evvodex-dpapi.exe");
+            string exe = Programas.Exe("evvodex-dpapi", "evvodex-dpapi.exe");
             string cifrado, claro, error;
             Assert.Equal(0, Programas.Correr(exe, "protect", "  clave ñandú \n", out cifrado));
             Assert.NotEqual("clave ñandú", cifrado);
