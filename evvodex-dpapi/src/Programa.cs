@@ -22,9 +22,7 @@ internal static class Programa {
             Console.Error.WriteLine("modo desconocido: " + modo);
             return 2;
         }
-        string entrada = Console.In.ReadToEnd();
-        if (modo == "protect") entrada = entrada.Trim();
-        else entrada = entrada.Trim();  // base64 admite espacios alrededor; el ruido interno lo rechaza el propio decode
+        string entrada = Console.In.ReadToEnd().Trim();  // base64 admite espacios alrededor; el ruido interno lo rechaza el propio decode
         // Whitespace-only input counts as empty and exits before any crypto call.
         if (entrada.Length == 0) {
             Console.Error.WriteLine("sin datos en stdin");
