@@ -74,7 +74,7 @@ namespace Evvodex.Tests
         [Fact]
         public void GavetaMandaElPulsoALaImpresora()
         {
-            string exe = Programas.Exe("004_TecGaveta", "TecGaveta.exe");
+            string exe = Programas.Exe("TecGaveta", "TecGaveta.exe");
             string cola = Programas.CarpetaTemporal();
             var entorno = new Dictionary<string, string> { { "WINSPOOL_COLA", cola } };
             string salida;
