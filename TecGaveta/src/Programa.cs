@@ -26,7 +26,7 @@ namespace TecGaveta
 
         // De winspool.h.
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public class DOCINFOA
+        public class DOC_INFO_1
         {
             [MarshalAs(UnmanagedType.LPWStr)] public string pDocName;
             [MarshalAs(UnmanagedType.LPWStr)] public string pOutputFile;
@@ -47,7 +47,7 @@ namespace TecGaveta
 
         [DllImport("winspool.Drv", EntryPoint = "StartDocPrinterW", SetLastError = true,
                    CharSet = CharSet.Unicode)]
-        public static extern bool StartDocPrinter(IntPtr h, int nivel, DOCINFOA info);
+        public static extern bool StartDocPrinter(IntPtr h, int nivel, DOC_INFO_1 info);
 
         [DllImport("winspool.Drv", EntryPoint = "EndDocPrinter", SetLastError = true)]
         public static extern bool EndDocPrinter(IntPtr h);
@@ -211,7 +211,7 @@ namespace TecGaveta
 
                 try
                 {
-                    DOCINFOA di = new DOCINFOA();
+                    DOC_INFO_1 di = new DOC_INFO_1();
                     di.pDocName = "Gaveta";
                     di.pDataType = "RAW";
 
