@@ -115,12 +115,12 @@ namespace Evvodex.Comun
                     // Se lee como plantilla; si no lo es, se trata como muestra
                     // y se convierte al vuelo antes de verificar.
                     Template tpl = new Template();
-                    bool esCaract = false;
+                    bool esPlantilla = false;
                     // The outcome of this deserialization decides whether the bytes are treated as
                     // a template or as a raw sample.
-                    try { tpl.DeSerialize(crudo); esCaract = true; }
+                    try { tpl.DeSerialize(crudo); esPlantilla = true; }
                     catch { }
-                    if (!esCaract)
+                    if (!esPlantilla)
                     {
                         byte[] convertida = ATemplate(crudo);
                         // A sample that cannot be converted skips just this record.
@@ -133,11 +133,9 @@ namespace Evvodex.Comun
                     // in the JSON decides the result.
                     if (res != null && res.Verified)
                     {
-                        string c = Campo(obj, "codent");
                         // A non-numeric codent leaves 0, but the match is still reported as
                         // success.
-                        int n = 0; Int32.TryParse(c, out n);
-                        codent = n;
+                        Int32.TryParse(Campo(obj, "codent"), out codent);
                         nombre = Campo(obj, "nombre") ?? "";
                         return true;
                     }
@@ -155,14 +153,14 @@ namespace Evvodex.Comun
                 Sample s = new Sample();
                 s.DeSerialize(muestra);
                 CaptureFeedback c = CaptureFeedback.None;
-                FeatureSet pl = new FeatureSet();
+                FeatureSet features = new FeatureSet();
                 // Builds enrollment-purpose features from the sample, enrolls them until the SDK
                 // needs no more (feature set bytes do not read as a Template) and serializes the
                 // template; any failure or feedback other than Good returns null.
-                new FeatureExtraction().CreateFeatureSet(s, DataPurpose.Enrollment, ref c, ref pl);
-                if (c != CaptureFeedback.Good || pl == null) return null;
+                new FeatureExtraction().CreateFeatureSet(s, DataPurpose.Enrollment, ref c, ref features);
+                if (c != CaptureFeedback.Good || features == null) return null;
                 Enrollment en = new Enrollment();
-                while (en.FeaturesNeeded > 0 && en.TemplateStatus != Enrollment.Status.Failed) en.AddFeatures(pl);
+                while (en.FeaturesNeeded > 0 && en.TemplateStatus != Enrollment.Status.Failed) en.AddFeatures(features);
                 if (en.TemplateStatus != Enrollment.Status.Ready) return null;
                 MemoryStream ms = new MemoryStream();
                 en.Template.Serialize(ms);

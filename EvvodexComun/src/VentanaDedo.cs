@@ -111,18 +111,18 @@ namespace Evvodex.Comun {
         using (Pen p = new Pen(color, Math.Max(1.6f, lado / 34f))) {
           p.StartCap = LineCap.Round; p.EndCap = LineCap.Round; p.LineJoin = LineJoin.Round;
           // arcos concéntricos, apertura inferior
-          float[] ciclo = { 0.92f, 0.74f, 0.57f, 0.40f, 0.24f };
+          float[] anillos = { 0.92f, 0.74f, 0.57f, 0.40f, 0.24f };
           // Each ring is an ellipse 1.22 times taller than it is wide, swept from 165° through
           // 210° clockwise. With GDI+'s downward y axis, this covers the top and leaves the bottom
           // open. For lado 100, cx is 50 and the first ring has rx 46, with an inner companion at
           // 43.
-          for (int i = 0; i < ciclo.Length; i++) {
-            float rx = cx * ciclo[i];
-            float hueco = cx * (ciclo[i] - 0.06f);
+          for (int i = 0; i < anillos.Length; i++) {
+            float rx = cx * anillos[i];
+            float hueco = cx * (anillos[i] - 0.06f);
             if (hueco <= 0) continue;
             g.DrawArc(p, cx - rx, cx - rx * 1.22f, rx * 2, rx * 2.44f, 165, 210);
             // The smallest ring gets no companion, which leaves room for the center knot.
-            if (i < ciclo.Length - 1)
+            if (i < anillos.Length - 1)
               g.DrawArc(p, cx - hueco, cx - hueco * 1.22f, hueco * 2, hueco * 2.44f, 165, 210);
           }
           // nudo del centro
