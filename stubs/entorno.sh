@@ -115,8 +115,8 @@ done
 
 # --- EVVODEX Servicios (the tray): engine beside the exe, tray area, the scale on a serial line ---
 dpkg -s socat >/dev/null 2>&1 || DEBIAN_FRONTEND=noninteractive apt-get install -y socat
-mkdir -p "$RAIZ/002_EvvodexServicios/bin/Debug/net48" "$ESTADO/balanza"
-for d in "$RAIZ"/002_EvvodexServicios/bin/*/net48; do
+mkdir -p "$RAIZ/EvvodexServicios/bin/Debug/net48" "$ESTADO/balanza"
+for d in "$RAIZ"/EvvodexServicios/bin/*/net48; do
     mkdir -p "$d/node" && ln -sf "$(command -v node)" "$d/node/node.exe"
     ln -sf "$AQUI/servicios/servicio.js" "$d/servicio.js"
     ln -sf "$AQUI/servicios/nombre-empresa.js" "$d/nombre-empresa.js"
