@@ -44,8 +44,7 @@ namespace Evvodex.Servicios {
         /// status bar say this machine has nothing to sync.
         /// </summary>
         private void LeerEsclavas() {
-            Servicios svc = new Servicios();
-            List<string[]> lista = svc.Esclavas();
+            List<string[]> lista = new Servicios().Esclavas();
             _lEsclavas.Text = lista.Count == 0
                 ? "ninguna — todas las bases viven en el servidor"
                 : lista.Count + " base(s)";

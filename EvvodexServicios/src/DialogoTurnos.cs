@@ -47,13 +47,13 @@ namespace Evvodex.Servicios {
             // Takes the first printer whose "predeterminada" reads as true. If it has no "nombre",
             // it shows "?". If no printer matches, it shows "(ninguna)".
             string impPred = "(ninguna)";
-            foreach (var impTextArea in r.Lista("impresoras")) {
+            foreach (var impresora in r.Lista("impresoras")) {
                 object pred = null;
-                if (impTextArea.ContainsKey("predeterminada")) pred = impTextArea["predeterminada"];
+                if (impresora.ContainsKey("predeterminada")) pred = impresora["predeterminada"];
                 // Comparing the lower-cased text accepts both a boolean True and the string
                 // "true".
                 if (pred != null && pred.ToString().ToLowerInvariant() == "true") {
-                    impPred = impTextArea.ContainsKey("nombre") ? Convert.ToString(impTextArea["nombre"]) : "?";
+                    impPred = impresora.ContainsKey("nombre") ? Convert.ToString(impresora["nombre"]) : "?";
                     break;
                 }
             }

@@ -144,8 +144,7 @@ namespace Evvodex.Servicios
             {
                 // Passes 3 as the timeout argument to the health request. Any exception counts as
                 // not alive, so callers only ever see true or false.
-                Respuesta r = Http.Get("/health", 3);
-                return r.Ok;
+                return Http.Get("/health", 3).Ok;
             }
             catch
             {

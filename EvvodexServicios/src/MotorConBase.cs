@@ -65,16 +65,16 @@ namespace Evvodex.Servicios
                 return s;
             }
 
-            string respuesta = "";
+            string error = "";
             // Every value passes through Escapar, so a quote or backslash in the password cannot
             // break the hand-built JSON body.
             string cuerpo = "{\"email\":\"" + Escapar(email) + "\",\"clave\":\"" + Escapar(clave) + "\",\"equipo\":\"" + Escapar(Equipo()) + "\"}";
-            string bruto = Postear(URL_LOGIN, cuerpo, out respuesta);
+            string bruto = Postear(URL_LOGIN, cuerpo, out error);
             // Postear returns "" only on a transport failure. An HTTP error that carries a body
             // still comes back in bruto, so the server's own error text reaches the checks below.
             if (bruto == "")
             {
-                s.Error = respuesta != "" ? respuesta : "No se pudo hablar con el servidor";
+                s.Error = error != "" ? error : "No se pudo hablar con el servidor";
                 return s;
             }
 
@@ -95,12 +95,12 @@ namespace Evvodex.Servicios
             s.Rut    = Numero(bruto, "rut");
 
             /* La lista de empresas viene como un arreglo JSON: se recorre a mano. */
-            int clave2 = bruto.IndexOf("\"empresas\"");
-            if (clave2 >= 0)
+            int posEmpresas = bruto.IndexOf("\"empresas\"");
+            if (posEmpresas >= 0)
             {
                 // The array is taken from the first '[' after "empresas" to the last ']' anywhere
                 // in the reply.
-                int abre = bruto.IndexOf('[', clave2);
+                int abre = bruto.IndexOf('[', posEmpresas);
                 int cierra = bruto.LastIndexOf(']');
                 if (abre >= 0 && cierra > abre)
                 {
@@ -163,17 +163,17 @@ namespace Evvodex.Servicios
                 if (baseD == "") return "La empresa " + e.Id + " no tiene base configurada";
 
                 /* Se escribe en la hive de la conexion del negocio, no en la de la empresa */
-                RegistryKey esp = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EVVODEX\Conexion");
-                using (esp)
+                RegistryKey conexion = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EVVODEX\Conexion");
+                using (conexion)
                 {
-                    if (esp == null) return "No se pudo escribir el registro";
-                    esp.SetValue("Servidor", host,   RegistryValueKind.String);
+                    if (conexion == null) return "No se pudo escribir el registro";
+                    conexion.SetValue("Servidor", host,   RegistryValueKind.String);
                     // An empty port is stored as "3306", so the connection key always holds a port
                     // value.
-                    esp.SetValue("Puerto",   puerto == "" ? "3306" : puerto, RegistryValueKind.String);
-                    esp.SetValue("Base",     baseD,  RegistryValueKind.String);
-                    esp.SetValue("Usuario",  usuario,RegistryValueKind.String);
-                    esp.SetValue("Clave",    clave,  RegistryValueKind.String);
+                    conexion.SetValue("Puerto",   puerto == "" ? "3306" : puerto, RegistryValueKind.String);
+                    conexion.SetValue("Base",     baseD,  RegistryValueKind.String);
+                    conexion.SetValue("Usuario",  usuario,RegistryValueKind.String);
+                    conexion.SetValue("Clave",    clave,  RegistryValueKind.String);
                 }
 
                 // The apikey is written only when present, so an existing value is never replaced

@@ -32,10 +32,9 @@ namespace Evvodex.Servicios
                 {
                     var ser = new JavaScriptSerializer();
                     ser.MaxJsonLength = 50 * 1024 * 1024;
-                    object o = ser.DeserializeObject(Cuerpo);
                     // Objects deserialize as Dictionary<string, object>; a top-level array or
                     // plain value leaves _datos null.
-                    _datos = o as Dictionary<string, object>;
+                    _datos = ser.DeserializeObject(Cuerpo) as Dictionary<string, object>;
                 }
                 catch { }
                 return _datos;

@@ -520,7 +520,7 @@ namespace Evvodex.Servicios
             if (!RustDesk.Instalado()) return;
 
             // Used only to choose the wording of the warning.
-            bool policiaTiene = RustDesk.Clave() != "";
+            bool tieneClave = RustDesk.Clave() != "";
 
             // The new key is produced before the confirmation; on Cancel it is dropped unused.
             string texto = RustDesk.ClaveNueva();
@@ -528,7 +528,7 @@ namespace Evvodex.Servicios
             string aviso =
                 "Se va a cambiar la clave de soporte remoto."
                 + Environment.NewLine + Environment.NewLine
-                + (policiaTiene
+                + (tieneClave
                     ? "Hoy tiene una clave puesta. Deja de servir." + Environment.NewLine
                     : "Todavia no tiene clave permanente." + Environment.NewLine)
                 + Environment.NewLine
