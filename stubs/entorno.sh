@@ -89,10 +89,10 @@ if ! sqlroot -e 'select 1' >/dev/null 2>&1; then
         GRANT ALL PRIVILEGES ON *.* TO 'root'@'127.0.0.1' WITH GRANT OPTION; FLUSH PRIVILEGES;"
 fi
 sqlroot -e 'CREATE DATABASE IF NOT EXISTS evvodex_ejemplo CHARACTER SET utf8mb4'
-sqlroot evvodex_ejemplo < "$RAIZ/006_Evvodex/src/esquema-pos.sql"
+sqlroot evvodex_ejemplo < "$RAIZ/Evvodex/src/esquema-pos.sql"
 sqlroot evvodex_ejemplo < "$AQUI/mariadb/datos-ejemplo.sql"
 # Beside the built Configurador: mysql.exe, and the sample installation's config.json and pos.ini.
-for d in "$RAIZ"/006_Evvodex/src/Configurador/bin/*/net48; do
+for d in "$RAIZ"/Evvodex/src/Configurador/bin/*/net48; do
     [ -d "$d" ] || continue
     ln -sf "$AQUI/bin/mysql.exe" "$d/mysql.exe"
     for f in config.json pos.ini; do [ -e "$d/$f" ] || cp "$AQUI/mariadb/instalacion/$f" "$d/$f"; done
@@ -102,8 +102,8 @@ done
 # and its scripts (stubs/pos), node/node.exe, and EsclavaLocal's mysql.exe under both names Mono
 # needs: the literal backslash name (File.Exists, Process.Start's lookup) and the folders it then
 # runs. The backslash name counts in the working folder: start CyroZo from its own folder.
-mkdir -p "$RAIZ/006_Evvodex/src/CyroZo/bin/Debug/net48" "$RAIZ/tests/bin/Debug/net48"
-for d in "$RAIZ"/006_Evvodex/src/CyroZo/bin/*/net48 "$RAIZ"/tests/bin/*/net48; do
+mkdir -p "$RAIZ/Evvodex/src/CyroZo/bin/Debug/net48" "$RAIZ/tests/bin/Debug/net48"
+for d in "$RAIZ"/Evvodex/src/CyroZo/bin/*/net48 "$RAIZ"/tests/bin/*/net48; do
     mkdir -p "$d/src" "$d/node" "$d/C:/Program Files/MariaDB 11.8/bin"
     ln -sf "$(command -v node)" "$d/node/node.exe"
     ln -sf "$AQUI/pos/server.js" "$d/src/server.js"

@@ -29,7 +29,7 @@ namespace Evvodex.Tests
         public ConfiguradorTests()
         {
             Sql("drop database if exists " + BASE + "; create database " + BASE);
-            Sql(File.ReadAllText(Path.Combine(Programas.Raiz, "006_Evvodex/src/esquema-pos.sql"))
+            Sql(File.ReadAllText(Path.Combine(Programas.Raiz, "Evvodex/src/esquema-pos.sql"))
                 + File.ReadAllText(Path.Combine(Programas.Raiz, "stubs/mariadb/datos-ejemplo.sql")), BASE);
             File.WriteAllText(Path.Combine(Bin, "config.json"), "{\"apikey\": \"" + APIKEY + "\", \"api_url\": \"https://central.example\", \"terminal\": 1, \"token\": \"t-prueba\"}");
             File.WriteAllText(Path.Combine(Bin, "pos.ini"), "[CONEXION]\nSERVER=127.0.0.1\nDATABASE=" + BASE + "\nUSER=root\nPASSWORD=" + CLAVE

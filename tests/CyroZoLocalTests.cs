@@ -427,7 +427,7 @@ namespace Evvodex.Tests
         {
             string raiz = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(EscenaCyroZo).Assembly.Location), "../../../.."));
             Sql("drop database if exists " + BASE + "; create database " + BASE + " character set utf8mb4", "");
-            Shell("mysql --protocol=TCP -h 127.0.0.1 -u root --password=\"$3\" \"$1\" < \"$2\"", BASE, Path.Combine(raiz, "006_Evvodex/src/esquema-pos.sql"), EsclavaLocal.CLAVE_ROOT_POR_DEFECTO);
+            Shell("mysql --protocol=TCP -h 127.0.0.1 -u root --password=\"$3\" \"$1\" < \"$2\"", BASE, Path.Combine(raiz, "Evvodex/src/esquema-pos.sql"), EsclavaLocal.CLAVE_ROOT_POR_DEFECTO);
             Shell("mysql --protocol=TCP -h 127.0.0.1 -u root --password=\"$3\" \"$1\" < \"$2\"", BASE, Path.Combine(raiz, "stubs/mariadb/datos-ejemplo.sql"), EsclavaLocal.CLAVE_ROOT_POR_DEFECTO);
         }
 

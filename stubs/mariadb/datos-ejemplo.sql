@@ -1,5 +1,5 @@
 -- Stand-in data for a sample company's POS database (loaded by stubs/entorno.sh into
--- evvodex_ejemplo after 006_Evvodex/src/esquema-pos.sql): one company, three terminals, the
+-- evvodex_ejemplo after Evvodex/src/esquema-pos.sql): one company, three terminals, the
 -- installation's apikey (the one stubs/central/datos/configurador.json knows).
 INSERT IGNORE INTO ent_empresas (codigo, nombre, rsocial) VALUES (1, 'El Ejemplo', 'Comercial El Ejemplo SpA');
 INSERT IGNORE INTO ent_entidades (codigo, nombre, rut, rut_dv, tec_db) VALUES (0, 'Comercial El Ejemplo SpA', '76123456', '7', 'evvodex_ejemplo');
