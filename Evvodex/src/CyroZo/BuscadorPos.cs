@@ -131,8 +131,8 @@ namespace Evvodex.CyroZo
         string texto = Convert.ToString(lista.Items[e.Index]);
         // Cada fila trae "rut + tres espacios + nombre": el nombre va grande y el rut
         // abajo.
-        string nombre = texto;
-        string rut = "";
+        string rut = texto;
+        string nombre = "";
         // The part before the first triple space is the displayed RUT and is drawn small and gray
         // below; the rest is the name, drawn in bold on top. Example: "12345678-9   Ana Soto"
         // shows "Ana Soto" above and "12345678-9" below. A row with no separator, or starting with
@@ -140,8 +140,8 @@ namespace Evvodex.CyroZo
         int sep = texto.IndexOf("   ");
         if (sep > 0)
         {
-          nombre = texto.Substring(0, sep).Trim();
-          rut = texto.Substring(sep + 3).Trim();
+          rut = texto.Substring(0, sep).Trim();
+          nombre = texto.Substring(sep + 3).Trim();
         }
         Rectangle r = new Rectangle(e.Bounds.X + 10, e.Bounds.Y, e.Bounds.Width - 20, e.Bounds.Height);
         using (Font fn = new Font("Segoe UI", 10.5f, FontStyle.Bold))
@@ -149,8 +149,8 @@ namespace Evvodex.CyroZo
         using (SolidBrush b1 = new SolidBrush(sel ? Color.FromArgb(20, 60, 120) : Color.FromArgb(40, 48, 60)))
         using (SolidBrush b2 = new SolidBrush(Color.FromArgb(120, 132, 150)))
         {
-          e.Graphics.DrawString(rut, fn, b1, r.X, r.Y + 3);
-          e.Graphics.DrawString(nombre, fs, b2, r.X, r.Y + 18);
+          e.Graphics.DrawString(nombre, fn, b1, r.X, r.Y + 3);
+          e.Graphics.DrawString(rut, fs, b2, r.X, r.Y + 18);
         }
         using (Pen p = new Pen(Color.FromArgb(232, 238, 248)))
           e.Graphics.DrawLine(p, e.Bounds.X + 8, e.Bounds.Bottom - 1, e.Bounds.Right - 8, e.Bounds.Bottom - 1);
@@ -195,7 +195,7 @@ namespace Evvodex.CyroZo
       // UTC time of the last keystroke; MinValue means "search on the next tick". Each key pushes
       // this forward, and the first tick more than 320 ms after the last key searches, so a pause
       // of roughly 320 to 640 ms triggers the search.
-      DateTime ultimaBusqueda = DateTime.MinValue;
+      DateTime ultimaTecla = DateTime.MinValue;
       // Lo ultimo que se busco y si hay una busqueda en curso.
       string textoBuscado = null;
       bool buscando = false;
@@ -269,7 +269,7 @@ namespace Evvodex.CyroZo
           string ahora = (caja.Text ?? "").Trim();
           // MinValue makes the next tick see a huge elapsed time and search the newer text at
           // once, instead of waiting for another pause.
-          if (ahora.Length >= 2 && ahora != textoBuscado) { ultimaBusqueda = DateTime.MinValue; }
+          if (ahora.Length >= 2 && ahora != textoBuscado) { ultimaTecla = DateTime.MinValue; }
         }
       };
 
@@ -310,7 +310,7 @@ namespace Evvodex.CyroZo
       };
       caja.TextChanged += delegate(object s, EventArgs e)
       {
-        ultimaBusqueda = DateTime.UtcNow; // la busqueda la dispara el reloj, no aqui
+        ultimaTecla = DateTime.UtcNow; // la busqueda la dispara el reloj, no aqui
       };
       lista.DoubleClick += delegate(object s, EventArgs e)
       {
@@ -397,7 +397,7 @@ namespace Evvodex.CyroZo
             }
           }
           // The pause check runs on every tick, including after a rejected fingerprint.
-          if ((DateTime.UtcNow - ultimaBusqueda).TotalMilliseconds > 320)
+          if ((DateTime.UtcNow - ultimaTecla).TotalMilliseconds > 320)
           {
             buscar();
           }
@@ -486,7 +486,7 @@ namespace Evvodex.CyroZo
       int probadas = 0;
       // At most 200 objects that have a template are compared; objects without one don't count
       // toward the limit.
-      while (probadas < 200)
+      while (probadas < VerificadorHuella.MAXIMO)
       {
         int inicio = r.IndexOf('{', ip);
         if (inicio < 0) break;

@@ -291,7 +291,6 @@ namespace Evvodex.CyroZo
             string puerto = Terminal.LeerTexto(_empresa, "DbPuerto");
             string usuario = Terminal.LeerTexto(_empresa, "DbUsuario");
             string clave = Terminal.LeerTexto(_empresa, "DbClave");
-            int esclava = Terminal.LeerRegistro(_empresa);
 
             bool otro = host != "" && host != "127.0.0.1"
                         && !host.Equals("localhost", StringComparison.OrdinalIgnoreCase);
@@ -313,7 +312,7 @@ namespace Evvodex.CyroZo
             else
             {
                 _usuario.Text = "root";
-                _clave.Text = "<clave-root>";
+                _clave.Text = EsclavaLocal.CLAVE_ROOT_POR_DEFECTO;
             }
             CambiarServidor();
         }
@@ -395,8 +394,7 @@ namespace Evvodex.CyroZo
             // Local mode, or remote mode with a blank host, probes 127.0.0.1.
             string host = (_esOtroEquipo.Checked && _host.Text.Trim() != "") ? _host.Text.Trim() : "127.0.0.1";
 
-            bool responde = Responde(host, puerto);
-            if (responde)
+            if (Responde(host, puerto))
             {
                 _motorConexion.Text = "Conexion: el motor responde en " + host + ":" + puerto + ".";
                 _motorConexion.ForeColor = System.Drawing.Color.FromArgb(60,130,80);

@@ -632,24 +632,24 @@ namespace Evvodex.CyroZo
                 string mysql = ClienteMysql();
                 if (mysql == "") return "";
 
-                string host = "", querida = "", usuario = "", clave = ""; int puerto = 3306;
+                string host = "", baseCentral = "", usuario = "", clave = ""; int puerto = 3306;
                 // Unlike BaseDeLaConexion, this reads only LocalMachine in the process's default
                 // registry view.
                 using (RegistryKey llave = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\EVVODEX\Conexion"))
                 {
                     if (llave == null) return "";
                     host = Convert.ToString(llave.GetValue("Servidor", "")).Trim();
-                    querida = Convert.ToString(llave.GetValue("Base", "")).Trim();
+                    baseCentral = Convert.ToString(llave.GetValue("Base", "")).Trim();
                     usuario = Convert.ToString(llave.GetValue("Usuario", "")).Trim();
                     clave = Convert.ToString(llave.GetValue("Clave", "")).Trim();
                     int.TryParse(Convert.ToString(llave.GetValue("Puerto", "3306")), out puerto);
                 }
 
-                if (host == "" || querida == "") return "";
+                if (host == "" || baseCentral == "") return "";
                 string e;
                 // The company number is an int, so it goes into the SQL as digits; the query error
                 // is ignored and an empty result means unknown.
-                string salida = SqlHost(mysql, host, puerto, usuario, clave, querida, "select tec_db from ent_entidades where codigo = " + empresa + " limit 1", out e);
+                string salida = SqlHost(mysql, host, puerto, usuario, clave, baseCentral, "select tec_db from ent_entidades where codigo = " + empresa + " limit 1", out e);
                 salida = (salida ?? "").Trim();
                 // Empty output or output with a space, such as several columns, is rejected as a
                 // database name.
@@ -666,21 +666,21 @@ namespace Evvodex.CyroZo
             {
                 string mysql = ClienteMysql();
                 if (mysql == "") return "";
-                string host = "", esta = "", usuario = "", clave = ""; int puerto = 3306;
+                string host = "", baseCentral = "", usuario = "", clave = ""; int puerto = 3306;
                 // Reads the same registry connection as BaseDelCentral; without a server and base
                 // there is nothing to ask.
                 using (RegistryKey llave = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\EVVODEX\Conexion"))
                 {
                     if (llave == null) return "";
                     host = Convert.ToString(llave.GetValue("Servidor", "")).Trim();
-                    esta = Convert.ToString(llave.GetValue("Base", "")).Trim();
+                    baseCentral = Convert.ToString(llave.GetValue("Base", "")).Trim();
                     usuario = Convert.ToString(llave.GetValue("Usuario", "")).Trim();
                     clave = Convert.ToString(llave.GetValue("Clave", "")).Trim();
                     int.TryParse(Convert.ToString(llave.GetValue("Puerto", "3306")), out puerto);
                 }
-                if (host == "" || esta == "") return "";
+                if (host == "" || baseCentral == "") return "";
                 string e;
-                string salida = SqlHost(mysql, host, puerto, usuario, clave, esta, "select concat(rut, rut_dv) from ent_entidades where codigo = 0 limit 1", out e);
+                string salida = SqlHost(mysql, host, puerto, usuario, clave, baseCentral, "select concat(rut, rut_dv) from ent_entidades where codigo = 0 limit 1", out e);
                 salida = (salida ?? "").Trim(); string cifraSalida = "";
                 // Only digits are kept, so a rut 12345678 with verifier K gives 12345678, and with
                 // verifier 9 gives 123456789.
@@ -737,14 +737,14 @@ namespace Evvodex.CyroZo
                         + " " + Argumento("--remoto-clave=" + rClave);
                     try
                     {
-                        string clienteNodeRemoto = ClienteMysql();
-                        if (clienteNodeRemoto != "")
+                        string mysqlRemoto = ClienteMysql();
+                        if (mysqlRemoto != "")
                         {
-                            string eNode = "";
+                            string eApikey = "";
                             // The APIKEY is read from the remote sys_predet table; any failure or
                             // empty value just leaves out --apikey, and the script still runs.
-                            string apikey = SqlHost(clienteNodeRemoto, rHost, rPuerto, rUsuario, rClave, rBase,
-                                "select valor from sys_predet where llave = 'APIKEY' limit 1", out eNode);
+                            string apikey = SqlHost(mysqlRemoto, rHost, rPuerto, rUsuario, rClave, rBase,
+                                "select valor from sys_predet where llave = 'APIKEY' limit 1", out eApikey);
                             apikey = (apikey ?? "").Trim();
                             if (apikey != "")
                             {
@@ -795,8 +795,8 @@ namespace Evvodex.CyroZo
                     // and if that is empty, the exit code.
                     if (error == "")
                     {
-                        string derramado = errores.ToString().Trim();
-                        error = derramado == "" ? ("termino con codigo " + p.ExitCode) : derramado;
+                        string errorNode = errores.ToString().Trim();
+                        error = errorNode == "" ? ("termino con codigo " + p.ExitCode) : errorNode;
                     }
                     // The disconnected-branch flag is set even on failure, so a partly built
                     // database is still marked as a branch.
@@ -861,12 +861,12 @@ namespace Evvodex.CyroZo
                 // before it is 11 and the result is 11.
                 v = (v ?? "").Trim();                 // 11.8.12-MariaDB
                 if (v == "") return 0;
-                int guion = v.IndexOf('.');
+                int punto = v.IndexOf('.');
                 // No dot, or a dot at the very start, means the version cannot be read and 0 is
                 // returned; Preparar does not upgrade in that case.
-                if (guion <= 0) return 0;
+                if (punto <= 0) return 0;
                 int mayor = 0;
-                return int.TryParse(v.Substring(0, guion), out mayor) ? mayor : 0;
+                return int.TryParse(v.Substring(0, punto), out mayor) ? mayor : 0;
             }
             catch { return 0; }
         }

@@ -24,8 +24,7 @@ namespace Evvodex.CyroZo
     internal class MenuAvatar : Form
     {
         /// <summary>
-        /// Height of the action rows; company rows in Item and the list height calculation use a
-        /// literal 32 instead of this constant, so the two must be changed together.
+        /// Height of the action rows and of the company rows.
         /// </summary>
         private const int ALTO_ITEM = 32;       // fila chica, para que entren muchas
         private const int ANCHO     = 340;
@@ -167,7 +166,7 @@ namespace Evvodex.CyroZo
             // Free space is floored at 120, then capped by what the companies need (32 each plus
             // 2): with 787 free, 10 companies take 322 with no scrollbar, 40 would need 1282 and
             // are cut to 787 with AutoScroll, and no companies gives just 2.
-            int altoLista = Math.Min(Math.Max(120, altoLibre), cuantosEmp * 32 + 2);
+            int altoLista = Math.Min(Math.Max(120, altoLibre), cuantosEmp * ALTO_ITEM + 2);
             lista.Size = new Size(ANCHO, altoLista);
 
             int y = 0;
@@ -191,8 +190,7 @@ namespace Evvodex.CyroZo
                     bool esActiva = coincide != null && ReferenceEquals(coincide, activa);
                     // Rows show the short name when it is not empty, otherwise the Rsocial text.
                     string titulo = e.Nombre != "" ? e.Nombre : e.Rsocial;
-                    string rut = e.Rut;
-                    Item(lista, titulo, rut, y, coincide != null, esActiva, e);
+                    Item(lista, titulo, e.Rut, y, coincide != null, esActiva, e);
                     y += ALTO_ITEM;
                 }
             }
@@ -375,9 +373,7 @@ namespace Evvodex.CyroZo
         {
             Panel fila = new Panel();
             fila.Location = new Point(0, y);
-            // The height is the literal 32 that the list height calculation assumes for each
-            // company.
-            fila.Size = new Size(ANCHO - 2, 32);
+            fila.Size = new Size(ANCHO - 2, ALTO_ITEM);
             fila.BackColor = esActiva ? Paleta.Hueso : Paleta.Blanco;
             fila.Cursor = Cursors.Hand;
 
@@ -410,7 +406,7 @@ namespace Evvodex.CyroZo
             marca.Font = new Font("Segoe UI", abierta ? 10f : 12f, FontStyle.Bold);
             marca.ForeColor = abierta ? Paleta.Acento : Color.FromArgb(185, 195, 205);
             marca.AutoSize = false;
-            marca.Size = new Size(26, 32);
+            marca.Size = new Size(26, ALTO_ITEM);
             marca.Location = new Point(ANCHO - 40, 0);
             marca.TextAlign = ContentAlignment.MiddleCenter;
             marca.Cursor = Cursors.Hand;

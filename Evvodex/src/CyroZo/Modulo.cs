@@ -160,10 +160,10 @@ namespace Evvodex.CyroZo
             if (string.IsNullOrEmpty(texto)) return "";
             for (int i = 0; i + 6 <= texto.Length; i++)
             {
-                string will = texto.Substring(i, 6);
-                if (!SoloDigitos(will)) continue;
-                if (will == "800000" || will == "400000" || will == "300000"
-                    || will == "100000" || will == "200000") return will;
+                string candidata = texto.Substring(i, 6);
+                if (!SoloDigitos(candidata)) continue;
+                if (candidata == CLAVE_INFORMES || candidata == CLAVE_CUADRATURA || candidata == CLAVE_ABASTECIMIENTO
+                    || candidata == CLAVE_AJUSTES || candidata == CLAVE_VENTAS) return candidata;
             }
             return "";
         }
@@ -230,7 +230,7 @@ namespace Evvodex.CyroZo
                 }
             }
             catch { }
-            return Fabrica("400000");
+            return Fabrica(CLAVE_CUADRATURA);
         }
 
         static Dictionary<string, object> _cache;
@@ -285,7 +285,7 @@ namespace Evvodex.CyroZo
         static Modulo Fabrica(string clave)
         {
             Modulo m = new Modulo();
-            m.Clave = string.IsNullOrEmpty(clave) ? "400000" : clave;
+            m.Clave = string.IsNullOrEmpty(clave) ? CLAVE_CUADRATURA : clave;
             switch (m.Clave)
             {
                 case CLAVE_AJUSTES:

@@ -91,8 +91,7 @@ namespace Evvodex.CyroZo
                 string[] lineas = File.ReadAllLines(ruta, Encoding.UTF8);
                 for (int i = 0; i < lineas.Length; i++)
                 {
-                    string linea = lineas[i];
-                    string t = linea.Trim();
+                    string t = lineas[i].Trim();
                     // The key is split at the first '=' only, so a value may itself contain '='.
                     // Lines without '=' are skipped, later repeats of a key overwrite earlier
                     // ones, and unknown keys are ignored.

@@ -352,7 +352,7 @@ namespace Evvodex.CyroZo
                     del.Add(titulo);
 
                     // The marker is added between the title and the field in the group's list, and
-                    // TagDeControl depends on that position.
+                    // MostrarCampo depends on that position.
                     if (o.Critica)
                     {
                         Label critica = new Label();
@@ -697,7 +697,7 @@ namespace Evvodex.CyroZo
                            || SinAcentos(o.Clave.ToLowerInvariant()).Contains(buscado);
                     Control campo;
                     if (_controles.TryGetValue(o.Clave, out campo))
-                        TagDeControl(campo, o, g, si);
+                        MostrarCampo(campo, o, g, si);
                     if (si) coinciden++;
                 }
                 total += coinciden;
@@ -724,7 +724,7 @@ namespace Evvodex.CyroZo
         }
 
         // junto con el campo se muestran u ocultan los rotulos que tiene justo antes.
-        private void TagDeControl(Control campo, OpcionConfig o, string grupo, bool visible)
+        private void MostrarCampo(Control campo, OpcionConfig o, string grupo, bool visible)
         {
             List<Control> del;
             if (!_porGrupo.TryGetValue(grupo, out del)) return;
