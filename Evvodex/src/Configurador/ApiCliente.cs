@@ -1502,10 +1502,10 @@ namespace Evvodex.Configurador
             // LeerOpcionesDeLaBase builds options from the catalog even with no database, filling
             // defaults, so the endpoint is reached only when the catalog has no options; a list
             // can come back while error says 'sin conexion a la base'.
-            List<GrupoDto> dePersonales = LeerOpcionesDeLaBase(codterminal, out error);
-            if (dePersonales != null && dePersonales.Count > 0)
+            List<GrupoDto> deLaBase = LeerOpcionesDeLaBase(codterminal, out error);
+            if (deLaBase != null && deLaBase.Count > 0)
             {
-                return dePersonales;
+                return deLaBase;
             }
 
             // The database error is cleared so only the endpoint's outcome is reported.
@@ -1626,8 +1626,7 @@ namespace Evvodex.Configurador
             // Listed groups that received no options are dropped here.
             foreach (GrupoDto g in grupos)
             {
-                GrupoDto x = g;
-                if (x.Opciones.Count > 0) finales.Add(x);
+                if (g.Opciones.Count > 0) finales.Add(g);
             }
 
             return finales;
@@ -2079,10 +2078,10 @@ namespace Evvodex.Configurador
                 if (k2 < 0) break;
                 string clave = cajon.Substring(k1 + 1, k2 - k1 - 1);
 
-                int comillasPos = cajon.IndexOf(':', k2);
-                if (comillasPos < 0) break;
+                int dosPuntos = cajon.IndexOf(':', k2);
+                if (dosPuntos < 0) break;
 
-                int v1 = cajon.IndexOf('"', comillasPos);
+                int v1 = cajon.IndexOf('"', dosPuntos);
                 if (v1 < 0) break;
                 int v2 = cajon.IndexOf('"', v1 + 1);
                 if (v2 < 0) break;

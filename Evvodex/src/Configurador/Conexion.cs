@@ -202,13 +202,9 @@ namespace Evvodex.Configurador
                     // sin terminal la consulta devuelve vacio y entran los respaldos
                     sql = "select 1 where 1 = 0";
                 }
-                // q2, p2psi and propioPsi are the same object as psi, so setting Arguments on them
-                // changes what Process.Start(psi) runs; each query replaces the previous
-                // arguments.
-                ProcessStartInfo q2 = psi;
                 // -N drops the column header and -B prints tab-separated rows, so the output is
                 // only the value. -p and the password go in as one quoted argument.
-                q2.Arguments = "-h " + Arg(servidor) + " -P " + (puerto > 0 ? puerto : 3306) +
+                psi.Arguments = "-h " + Arg(servidor) + " -P " + (puerto > 0 ? puerto : 3306) +
                     " -u " + Arg(usuario) + " " + Arg("-p" + clave) +
                     " --default-character-set=utf8mb4 -N -B " + Arg(baseDatos) + " -e " + Arg(sql);
                 using (Process p = Process.Start(psi))
@@ -224,10 +220,9 @@ namespace Evvodex.Configurador
                     if (linea != "") return linea;
                 }
                 // Respaldo: la primera rsocial no vacia de ent_empresas.
-                ProcessStartInfo p2psi = psi;
                 // Second query: the rsocial of the lowest-codigo company whose rsocial is neither
                 // null nor empty.
-                p2psi.Arguments = "-h " + Arg(servidor) + " -P " + (puerto > 0 ? puerto : 3306) +
+                psi.Arguments = "-h " + Arg(servidor) + " -P " + (puerto > 0 ? puerto : 3306) +
                     " -u " + Arg(usuario) + " " + Arg("-p" + clave) +
                     " --default-character-set=utf8mb4 -N -B " + Arg(baseDatos) + " -e " + Arg("select rsocial from ent_empresas where rsocial is not null and rsocial <> " + q + q + " order by codigo limit 1");
                 using (Process p2 = Process.Start(psi))
@@ -240,9 +235,8 @@ namespace Evvodex.Configurador
                     if (linea2 != "") return linea2;
                 }
                 // Respaldo final: la entidad codigo 0 (empresa propia) de la propia base.
-                ProcessStartInfo propioPsi = psi;
                 // Last query: the nombre of the entity with codigo 0.
-                propioPsi.Arguments = "-h " + Arg(servidor) + " -P " + (puerto > 0 ? puerto : 3306) +
+                psi.Arguments = "-h " + Arg(servidor) + " -P " + (puerto > 0 ? puerto : 3306) +
                     " -u " + Arg(usuario) + " " + Arg("-p" + clave) +
                     " --default-character-set=utf8mb4 -N -B " + Arg(baseDatos) + " -e " + Arg("select nombre from ent_entidades where codigo = 0 limit 1");
                 using (Process p = Process.Start(psi))

@@ -1,7 +1,7 @@
 /*
  * Three field-only records whose ToString overrides give their display text, with string fields
- * starting empty rather than null. Then, from the former Configurador.2.cs, the option records and
- * Seguridad, the sign-in gate that Programa runs before the window.
+ * starting empty rather than null. Then the option records and Seguridad, the sign-in gate that
+ * Programa runs before the window.
  */
 using System;
 using System.Collections.Generic;

@@ -416,14 +416,13 @@ namespace Evvodex.Configurador
         {
             try
             {
-                string ini = ruta;
                 Conexion c = new Conexion();
-                c.Servidor = ApiCliente.ValorDeIni(ini, "1", "SERVER");
+                c.Servidor = ApiCliente.ValorDeIni(ruta, "1", "SERVER");
                 if (c.Servidor == "") c.Servidor = "127.0.0.1";
-                c.Base = ApiCliente.ValorDeIni(ini, "1", "DATABASE");
-                c.Usuario = ApiCliente.ValorDeIni(ini, "1", "USER");
-                c.Clave = ApiCliente.ValorDeIni(ini, "1", "PASSWORD");
-                int p; int.TryParse(ApiCliente.ValorDeIni(ini, "1", "PUERTO"), out p);
+                c.Base = ApiCliente.ValorDeIni(ruta, "1", "DATABASE");
+                c.Usuario = ApiCliente.ValorDeIni(ruta, "1", "USER");
+                c.Clave = ApiCliente.ValorDeIni(ruta, "1", "PASSWORD");
+                int p; int.TryParse(ApiCliente.ValorDeIni(ruta, "1", "PUERTO"), out p);
                 if (p > 0) c.Puerto = p;
                 c.Ok = c.Base != "";
                 if (!c.Ok) { Mostrar("El evvodex.ini no tiene DATABASE en [1]", true); return; }
