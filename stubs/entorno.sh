@@ -138,6 +138,6 @@ case " $* " in *EvvodexServicios.exe*) set -- "$AQUI/servicios/bandeja.sh" "$@" 
 # --- run the command ----------------------------------------------------------------------
 [ $# -gt 0 ] || exit 0
 if [ -z "$DISPLAY" ] && [ "$1" != "xvfb-run" ]; then
-    exec xvfb-run -a "$@"
+    exec xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" "$@"
 fi
 exec "$@"
