@@ -200,12 +200,7 @@ namespace Evvodex.Servicios
             }
 
             // 3) los archivos
-            string bin = Path.GetDirectoryName(
-                System.Reflection.Assembly.GetExecutingAssembly().Location);
-            // A server.js next to this exe marks its folder as the install folder; otherwise it
-            // uses the fixed folder, as BuscarArchivos did.
-            if (!File.Exists(Path.Combine(bin, "server.js")))
-                bin = @"C:\Program Files (x86)\AlriRa\Bin";
+            string bin = CarpetaBin();
 
             foreach (var a in archivos)
             {
@@ -322,11 +317,8 @@ namespace Evvodex.Servicios
         private static System.Collections.Generic.List<string> BuscarArchivos()
         {
             var lista = new System.Collections.Generic.List<string>();
-            // The folder the cleanup uses: this exe's when a server.js is beside it, otherwise the
-            // fixed one; only existence is checked.
-            string bin = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            if (!File.Exists(Path.Combine(bin, "server.js")))
-                bin = @"C:\Program Files (x86)\AlriRa\Bin";
+            // The folder the cleanup uses; only existence is checked.
+            string bin = CarpetaBin();
             foreach (string a in ArchivosViejos)
             {
                 try
@@ -336,6 +328,17 @@ namespace Evvodex.Servicios
                 catch { }
             }
             return lista;
+        }
+
+        // A server.js next to this exe marks its folder as the install folder; otherwise it is the
+        // fixed folder.
+        private static string CarpetaBin()
+        {
+            string bin = Path.GetDirectoryName(
+                System.Reflection.Assembly.GetExecutingAssembly().Location);
+            if (!File.Exists(Path.Combine(bin, "server.js")))
+                bin = @"C:\Program Files (x86)\AlriRa\Bin";
+            return bin;
         }
 
         private static string LineaDeComando(int pid)
