@@ -431,8 +431,9 @@ namespace Evvodex.Servicios
                 {
                     // Asks only whether a key exists; the key text never reaches the menu. The
                     // item is enabled whenever RustDesk is installed, so a first key can be set too.
-                    bool tiene = RustDesk.Instalado() && RustDesk.Clave() != "";
-                    _itemClave.Enabled = RustDesk.Instalado();
+                    bool instalado = RustDesk.Instalado();
+                    bool tiene = instalado && RustDesk.Clave() != "";
+                    _itemClave.Enabled = instalado;
                     _itemClave.Text = "Rehacer la clave de soporte..."
                         + (tiene ? "   (tiene clave)" : "   (sin clave)");
                     _itemClave.ToolTipText = tiene
