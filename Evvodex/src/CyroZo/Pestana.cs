@@ -319,12 +319,12 @@ namespace Evvodex.CyroZo {
           res.Error = "El servidor no entrego la conexion de esta empresa.";
           return res;
         }
-        res.Host = Texto(cuerpo, "host");
-        res.Base = Texto(cuerpo, "base");
-        res.Usuario = Texto(cuerpo, "usuario");
-        res.Clave = Texto(cuerpo, "clave");
+        res.Host = ClienteLogin.Texto(cuerpo, "host");
+        res.Base = ClienteLogin.Texto(cuerpo, "base");
+        res.Usuario = ClienteLogin.Texto(cuerpo, "usuario");
+        res.Clave = ClienteLogin.Texto(cuerpo, "clave");
         int pu = 0;
-        int.TryParse(Texto(cuerpo, "puerto"), out pu);
+        int.TryParse(ClienteLogin.Texto(cuerpo, "puerto"), out pu);
         res.Puerto = pu > 0 ? pu : 3306;
         if (res.Host == "" || res.Base == "") {
           res.Error = "La empresa no tiene la conexion cargada.";
@@ -333,7 +333,7 @@ namespace Evvodex.CyroZo {
         try {
           if (we.Response != null)
             using (var sr = new StreamReader(we.Response.GetResponseStream(), Encoding.UTF8)) {
-              string det = Texto(sr.ReadToEnd(), "error");
+              string det = ClienteLogin.Texto(sr.ReadToEnd(), "error");
               if (det != "") { res.Error = det; return res; }
             }
         } catch { }
@@ -362,21 +362,6 @@ namespace Evvodex.CyroZo {
         "</div></body></html>";
     }
 
-    private static string Texto(string json, string clave) {
-      try {
-        int i = json.IndexOf("\"" + clave + "\"");
-        if (i < 0) return "";
-        int c = json.IndexOf(':', i);
-        if (c < 0) return "";
-        // Solo un valor entre comillas es texto: un numero, null o true/false da ""
-        int a1 = c + 1;
-        while (a1 < json.Length && char.IsWhiteSpace(json[a1])) a1++;
-        if (a1 >= json.Length || json[a1] != '"') return "";
-        int a2 = json.IndexOf('"', a1 + 1);
-        if (a2 < 0) return "";
-        return json.Substring(a1 + 1, a2 - a1 - 1);
-      } catch { return ""; }
-    }
     private static string Esc(string s) {
       if (s == null) return "";
       return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
